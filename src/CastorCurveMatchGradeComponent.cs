@@ -80,10 +80,10 @@ namespace CastorPlugin
                 double step = spcng / crv.GetLength();
                 double count = 0;
 
-                // Floating-point accumulation may skip the exact end at 1, so the last sample can
-                // fall short of the curve end.
-                while (count <= 1)
+                // The last step is cut short at 1, so the last sample lies on the curve end.
+                while (true)
                 {
+                    if (count > 1 - 1e-9) count = 1;
                     Point3d pt = crv.PointAtNormalizedLength(count);
 
                     // Nearest sample is found by plan (XY) distance only; its Z becomes the new
@@ -93,10 +93,11 @@ namespace CastorPlugin
 
                     contrPts.Add(new Point3d(pt.X, pt.Y, zCoord + hOffset));
 
+                    if (count == 1) break;
                     count += step;
                 }
-                // Repeats the first point so closed curves come back closed.
-                if (crv.IsClosed) contrPts.Add(contrPts[0]);
+                // The end sample of a closed curve is its first point, so it comes back closed.
+                if (crv.IsClosed) contrPts[contrPts.Count - 1] = contrPts[0];
                 // Degree 1 gives a polyline-like curve through the points with no overshoot
                 // between samples.
                 gradedCrvs.Add(Curve.CreateInterpolatedCurve(contrPts, 1));

@@ -165,6 +165,26 @@ namespace CastorPlugin.Tests
         }
 
         [Fact]
+        public void CurveRelativeToCurve_SamplesReachTheCurveEnd_AndAClosedCurveClosesOnce()
+        {
+            // Match curve (0,0,0)-(120,0,160), 200 long, sampled every 5: x = 3k at z = 4k. Height 2, Spacing 5: the
+            // 100-long line (steps of 0.05 that add up past 1) and the 12-long one (samples at 0, 5, 10, then 12) end at
+            // their curve's end, at the height of the nearest sample (x = 99 and 12) plus 2.
+            var square = Pl(0, 20, 0, 10, 20, 0, 10, 30, 0, 0, 30, 0, 0, 20, 0);
+            var c = Host.Solve<CastorCurveMatchGradeComponent>(("Match Curves", Pl(0, 0, 0, 120, 0, 160)),
+                ("Curves", new List<Curve> { Pl(0, 10, 0, 100, 10, 0), Pl(0, 10, 0, 12, 10, 0), square }),
+                ("Height", 2.0), ("Resolution", 5.0), ("Spacing", 5.0));
+            var graded = c.Items<Curve>("Curves").Select(Pts).ToList();
+            Assert.Equal(21, graded[0].Count);
+            Close(graded[0].Last(), 100, 10, 134);
+            Close(graded[1].Select(p => p.X), 0, 5, 10, 12);
+            Close(graded[1].Last(), 12, 10, 18);
+            // The closed 40-long square, in steps of 1/8: eight samples, then its first point once, closing it.
+            Assert.Equal(9, graded[2].Count);
+            Assert.Equal(graded[2][0], graded[2][8]);
+        }
+
+        [Fact]
         public void CurveRelativeToMesh_DrapesCurvesAndPolylines()
         {
             // Plane z = 1 + x/5 + y/10 on a 3x3 grid (cell 10).

@@ -112,8 +112,7 @@ namespace CastorPlugin {
 
         //Splits a list of curves by intersections with control points.
         private List<Curve> splitCurvesByGCP(List<Curve> curves, List<Point3d> controlPoints, double snapRadius) {
-            // Compared against raw curve parameters, so it only means "near the end" when the
-            // curve domain is 0..1.
+            // Compared against the parameter's normalized place in the curve's own domain.
             double tol = 0.001;
             List<Curve> splitCurves = new List<Curve>();
 
@@ -134,7 +133,8 @@ namespace CastorPlugin {
                         double distToGCP = projectedPt.DistanceTo(curveProject.PointAt(param));
 
                         //Filter out points too close to curve ends
-                        if (param <= tol || param >= 1 - tol) {
+                        double nParam = curveProject.Domain.NormalizedParameterAt(param);
+                        if (nParam <= tol || nParam >= 1 - tol) {
                             continue;
                         }
 

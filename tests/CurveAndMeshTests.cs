@@ -205,6 +205,23 @@ namespace CastorPlugin.Tests
         }
 
         [Fact]
+        public void GradeCurve_SplitsAtAControlPointOnALaterSegment()
+        {
+            // The flat polyline (0,100)-(50,100)-(100,100) has the domain 0..2; the control point (75,100,30) lies at 1.5,
+            // three quarters along, so the curve splits there and each piece rises or falls to it from its end's point.
+            var c = Host.Solve<CastorGradeCurveComponent>(("Curves", Pl(0, 100, 0, 50, 100, 0, 100, 100, 0)),
+                ("Control Points", new List<Point3d> { new Point3d(0, 100, 0), new Point3d(75, 100, 30), new Point3d(100, 100, 0) }),
+                ("Snap Radius", 5.0), ("Resolution", 10.0));
+            var graded = c.Items<Curve>("Curves").Select(Pts).ToList();
+            Assert.Equal(2, graded.Count);
+            Close(graded[0].First(), 0, 100, 0);
+            Close(graded[0].Last(), 75, 100, 30);
+            Assert.All(graded[0], p => Assert.Equal(p.X * 0.4, p.Z, 6));
+            Close(graded[1].Last(), 100, 100, 0);
+            Assert.All(graded[1], p => Assert.Equal((100 - p.X) * 1.2, p.Z, 6));
+        }
+
+        [Fact]
         public void ConstrainedCurveRelativeToMesh_HoldsTheGradeToTheMaximum()
         {
             // Plane z = 1 + x/5 (20 %); the curve drawn (40,5)-(0,5) is turned by Direction to run x = 0..40, spacing

@@ -153,6 +153,7 @@ namespace Rhino.Geometry
         public double Max => Math.Max(T0, T1);
         public double Length => T1 - T0;
         public bool IsDecreasing => T0 > T1;
+        public double NormalizedParameterAt(double t) => (t - T0) / Length;
         public override string ToString() => $"{T0} To {T1}";
     }
 

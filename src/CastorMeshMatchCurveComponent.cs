@@ -366,9 +366,8 @@ namespace CastorPlugin
 
 
             }
-            // With two or fewer points the curve built from the unsmoothed input is returned, so
-            // relHeight is not applied to such short curves.
-            if (adjustedCurvePoints.Count > 2)
+            // A single point leaves the curve built from the unsmoothed input.
+            if (adjustedCurvePoints.Count > 1)
             {
                 interpolateCurve = Curve.CreateInterpolatedCurve(adjustedCurvePoints, 1);
             }

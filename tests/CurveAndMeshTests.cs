@@ -322,8 +322,8 @@ namespace CastorPlugin.Tests
             Close(Solve(100, 0), 4, 4, 4, 4, 4, 4, 4);
             // No smoothing: the mesh plus 1; beyond the mesh (x = 70..90) the samples miss and are dropped.
             Close(Solve(0, 2, Pl(0, 5, 0, 90, 5, 0)), 7, 1, 1, 13, 1, 1, 4);
-            // A curve of two samples is returned as draped, without the height: 6 and 6 + (0 - 6) * 0.8.
-            Close(Solve(0, 2, Pl(0, 5, 0, 8, 5, 0)), 6, 1.2);
+            // A curve of two samples gets the height too: 6 and 6 + (0 - 6) * 0.8, plus 1.
+            Close(Solve(0, 2, Pl(0, 5, 0, 8, 5, 0)), 7, 2.2);
         }
 
         [Fact]

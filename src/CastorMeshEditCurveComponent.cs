@@ -110,7 +110,7 @@ namespace CastorPlugin
 
                 foreach (var curve in curvesList)
                 {
-                    curve.ClosestPoint(meshVertex, out double extraParamx);
+                    Curve.ProjectToPlane(curve, Plane.WorldXY).ClosestPoint(newMeshVertex, out double extraParamx);
                     Point3d curveClosestPoint = curve.PointAt(extraParamx);
 
                     Point3d newCurveClosestPoint = new Point3d(curveClosestPoint.X, curveClosestPoint.Y, 0);

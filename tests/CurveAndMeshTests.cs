@@ -81,6 +81,17 @@ namespace CastorPlugin.Tests
         }
 
         [Fact]
+        public void MeshEditCurve_VerticesUnderASlopedCurveTakeItsHeight()
+        {
+            // A flat 9 x 9 grid at 100 (cell 10) under the line (5,40,100)-(85,40,140), a 50 % grade: each vertex on the
+            // line's row takes the line's height above it, 100 + (x - 5) / 2, found in plan.
+            var c = Host.Solve<CastorMeshEditCurveComponent>(("Mesh", Host.Grid(9, 9, 10, (x, y) => 100)),
+                ("Curves", Pl(5, 40, 100, 85, 40, 140)), ("Slope", 30.0), ("Distance", 20.0));
+            var row = c.Item<Mesh>("Mesh").Vertices.Where(p => p.Y == 40 && p.X > 0).ToList();
+            Close(row.Select(p => p.Z), row.Select(p => 100 + (p.X - 5) / 2).ToArray());
+        }
+
+        [Fact]
         public void DisplayMesh_GivesEachFaceItsOwnVerticesAndColour()
         {
             // Two quads and a triangle: 4 + 4 + 3 unshared vertices, each face's vertices in its colour.

@@ -114,6 +114,8 @@ namespace CastorPlugin
             // When a base elevation is given it replaces the snapped minimum, so contour levels
             // are measured from floor(m_MinElev) rather than from a multiple of the interval.
             if (m_MinElev != -10001) { zmin = (int)Math.Floor(m_MinElev); zcount = (int)Math.Ceiling((maxZ - zmin) / m_MinorTick); }
+            // A given Max Elevation rounds the level count down instead, so no level lies above it.
+            if (m_MaxElev != 10001 && zmin + zcount * m_MinorTick > m_MaxElev) zcount = (int)Math.Floor((m_MaxElev - zmin) / m_MinorTick);
             Point3d from = new Point3d(brect.Min.X, brect.Min.Y, zmin);
             Point3d to = new Point3d(brect.Min.X, brect.Min.Y, zmin + zcount * m_MinorTick);
 

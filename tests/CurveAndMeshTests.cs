@@ -145,6 +145,16 @@ namespace CastorPlugin.Tests
         }
 
         [Fact]
+        public void MeshContours_NoneAboveTheMaxElevation()
+        {
+            // The pyramid raised to 103..123 with Max Elevation 112: levels from the base elevation 0 every 5 up to
+            // 110 only, so the contours at 105 and 110 and none at 115.
+            var pyramid = Host.Grid(5, 5, 10, (x, y) => 123 - Math.Max(Math.Abs(x - 20), Math.Abs(y - 20)));
+            var c = Host.Solve<CastorGenerateMeshContoursComponent>(("Mesh", pyramid), ("Contour Interval", 5.0), ("Max Elevation", 112.0));
+            Assert.Equal(new[] { 105.0, 110 }, c.Items<Curve>("Major").Concat(c.Items<Curve>("Minor")).Select(k => k.PointAtEnd.Z).OrderBy(z => z));
+        }
+
+        [Fact]
         public void CurveRelativeToCurve_TakesTheHeightOfTheNearestMatchSample()
         {
             // Match curve (0,0,0)-(30,0,40), 50 long, sampled every 10: x = 0, 6, .., 30 at z = 0, 8, .., 40.

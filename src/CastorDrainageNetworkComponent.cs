@@ -135,9 +135,8 @@ namespace CastorPlugin
         /// </summary>
         public static (int[] flowAccumulation, int[] outlets) CalculateFlowAccumulation(Mesh mesh)
         {
-            // Arrays are sized by mesh vertices but paths hold topology indices; these match only
-            // when the mesh has no duplicate vertices.
-            int total = mesh.Vertices.Count;
+            // Arrays are sized and sorted by topology vertex, as the paths are indexed.
+            int total = mesh.TopologyVertices.Count;
             int[] flowAccumulation = new int[total];
             int[] outlets = new int[total];
 
@@ -147,7 +146,7 @@ namespace CastorPlugin
                 flowAccumulation[i] = 0;
             }
 
-            var pointsByElevation = Enumerable.Range(0, total).ToList().OrderByDescending(v => mesh.Vertices[v].Z).ToList();
+            var pointsByElevation = Enumerable.Range(0, total).ToList().OrderByDescending(v => mesh.Vertices[mesh.TopologyVertices.MeshVertexIndices(v)[0]].Z).ToList();
 
             var processed = new HashSet<int>();
 

@@ -30,16 +30,20 @@ namespace CastorPlugin.Tests
         private static readonly double[,] TroughHeights = { { 6, 1, 6 }, { 6, 3, 6 }, { 6, 4, 6 }, { 6, 2, 6 }, { 6, 6, 6 } };
         private static Mesh Trough() => Host.Grid(5, 3, 1, (x, y) => TroughHeights[(int)x, (int)y]);
 
-        [Fact]
-        public void TinDrainageFollowsLowestNeighbourToOutlet()
+        // 3 x 3 grid, each quad split along (c,r)-(c+1,r+1); z = 2|x-1| + y + 0.1x, all heights distinct.
+        private static Mesh Tin()
         {
-            // 3 x 3 grid, each quad split along (c,r)-(c+1,r+1); z = 2|x-1| + y + 0.1x, all heights distinct.
             var grid = Host.Grid(3, 3, 1, (x, y) => 2 * System.Math.Abs(x - 1) + y + 0.1 * x);
             var tin = new Mesh();
             foreach (var v in grid.Vertices) tin.Vertices.Add(v);
             foreach (var f in grid.Faces) { tin.Faces.AddFace(f.A, f.B, f.C); tin.Faces.AddFace(f.A, f.C, f.D); }
+            return tin;
+        }
 
-            var c = Host.Solve<CastorDrainageNetworkComponent>(("Mesh", tin));
+        [Fact]
+        public void TinDrainageFollowsLowestNeighbourToOutlet()
+        {
+            var c = Host.Solve<CastorDrainageNetworkComponent>(("Mesh", Tin()));
             Assert.Empty(c.Errors());
             // Each vertex steps to its lowest edge neighbour: (1,0) (index 3, z 0.1) is the one pit; (1,1) gathers
             // (0,1), (1,2) (fed by (0,2)) and (2,2); (0,0), (2,0), (2,1) go straight to (1,0).
@@ -48,6 +52,27 @@ namespace CastorPlugin.Tests
             Assert.Equal(expected.OrderBy(k => k), lines);
             Assert.All(c.Items<double>("Outlets"), o => Assert.Equal(3, o));
             Assert.Equal(new double[] { 1, 1, 1, 9, 5, 2, 1, 1, 1 }, c.Items<double>("Accumulation"));
+        }
+
+        [Fact]
+        public void TinDrainageIsTheSameWeldedAndUnwelded()
+        {
+            // Display Mesh gives each face of the TIN its own vertices (24 at 9 places): the same lines, and for each
+            // topology vertex, named by its place, the same accumulation and outlet.
+            var tin = Tin();
+            var loose = Host.Solve<CastorDisplayMeshComponent>(("Mesh", tin), ("Colors", Enumerable.Repeat(Color.Red, 8).ToList())).Item<Mesh>("Mesh");
+            Assert.Equal(24, loose.Vertices.Count);
+            List<string> Network(Mesh m)
+            {
+                var c = Host.Solve<CastorDrainageNetworkComponent>(("Mesh", m));
+                Assert.Empty(c.Errors());
+                var accumulation = c.Items<double>("Accumulation");
+                var outlets = c.Items<double>("Outlets");
+                string Place(int t) => Key(m.Vertices[m.TopologyVertices.MeshVertexIndices(t)[0]]);
+                return c.Items<Line>("Drainage").Select(Key).Concat(accumulation.Select((a, t) => $"{Place(t)}:{a}>{Place((int)outlets[t])}"))
+                    .OrderBy(k => k).ToList();
+            }
+            Assert.Equal(Network(tin), Network(loose));
         }
 
         [Fact]

@@ -179,10 +179,9 @@ namespace CastorPlugin
                 double zMeshTop = meshBox.Min.Z;
                 double rayOffset = 2.0;
                 // The ray starts below the lowest point of both the terrain and the flattened
-                // basin mesh at Z = 0. For example, Min.Z = -5 gives rayZ = -15, and Min.Z = 5
-                // gives -5. When Min.Z is 0, rayZ is 0 and the start lies on the basin plane
-                // itself.
-                double rayZ = zMeshTop -  rayOffset * System.Math.Abs(meshBox.Min.Z);
+                // basin mesh at Z = 0. For example, Min.Z = -5 gives rayZ = -17, Min.Z = 5 gives
+                // -7, and Min.Z = 0 gives -2.
+                double rayZ = zMeshTop -  rayOffset * System.Math.Abs(meshBox.Min.Z) - rayOffset;
                 for (int i = 0; i < mesh.Vertices.Count; i++)
                 {
                     Point3d originPt = new Point3d(mesh.Vertices[i].X, mesh.Vertices[i].Y, rayZ);

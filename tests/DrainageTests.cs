@@ -248,6 +248,10 @@ namespace CastorPlugin.Tests
             Check(new double[] { 1, 7, 1, 1, 2, 1, 1, 1, 1, 1, 7, 1, 1, 1, 1 },
                 new double[] { 1, 1, 1, 1, 1, 1, 10, 1, 10, 10, 10, 10, 10, -100, 10 },
                 ("Connect", true), ("Basins", new List<Curve> { basin }));
+            // The same with the terrain lowered by 1, so that its lowest point is 0: the basin still stops the flow.
+            var low = Host.Solve<CastorContinuousDrainageGridMesh_Component>(("Mesh", Host.Grid(5, 3, 1, (x, y) => TroughHeights[(int)x, (int)y] - 1)),
+                ("Connect", true), ("Basins", new List<Curve> { basin }));
+            Assert.Equal(new double[] { 1, 7, 1, 1, 2, 1, 1, 1, 1, 1, 7, 1, 1, 1, 1 }, low.Items<double>("Accumulation"));
         }
 
         [Fact]

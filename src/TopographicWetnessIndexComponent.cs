@@ -127,7 +127,7 @@ namespace CastorPlugin
 
         /// <summary>
         /// Collapses per-vertex scores onto faces using either the mean or the maximum of the A, B,
-        /// C and D corners. For a triangle D repeats C, so C is counted twice in the mean.
+        /// C and D corners. For a triangle D repeats C, so the mean is of A, B and C.
         /// </summary>
         public static List<double> AssignFaceValues(Mesh searchMesh, List<double> vertexScores, bool useAverage)
         {
@@ -140,8 +140,8 @@ namespace CastorPlugin
                     double total = vertexScores[searchMesh.Faces[i].A];
                     total += vertexScores[searchMesh.Faces[i].B];
                     total += vertexScores[searchMesh.Faces[i].C];
-                    total += vertexScores[searchMesh.Faces[i].D];
-                    total /= 4.0;
+                    if (searchMesh.Faces[i].IsQuad) total += vertexScores[searchMesh.Faces[i].D];
+                    total /= searchMesh.Faces[i].IsQuad ? 4.0 : 3.0;
                     faceScores.Add(total);
                 }
             }

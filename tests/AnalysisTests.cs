@@ -283,6 +283,12 @@ namespace CastorPlugin.Tests
             var c = Host.Solve<TopographicWetnessIndexComponent>(("Mesh", mesh), ("Accumulation", new[] { 1.0, 1, 3, 3, 5, 5 }), ("Slope", new[] { 45.0, 0 }));
             Near(new[] { Math.Log(2), Math.Log(4 / Math.Tan(0.001 * Math.PI / 180)) }, c.Items<double>("TWI"));
             Near(new[] { 0.0, 1 }, c.Items<double>("Normalized TWI"));
+            // A triangle averages its three corners: (1 + 9 + 2) / 3 = 4 at slope 45.
+            var triangle = new Mesh();
+            triangle.Vertices.AddVertices(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(0, 10, 10) });
+            triangle.Faces.AddFace(0, 1, 2);
+            c = Host.Solve<TopographicWetnessIndexComponent>(("Mesh", triangle), ("Accumulation", new[] { 1.0, 9, 2 }), ("Slope", new[] { 45.0 }));
+            Near(new[] { Math.Log(4) }, c.Items<double>("TWI"));
         }
 
         [Fact]

@@ -73,6 +73,12 @@ namespace CastorPlugin.Tests
             Assert.Equal(3, Class(1, 1.05, 1.05, 1.05, 1.05, 1.05, 1.05, 1.05, 1.05)); // same rises >= 0.01: Basin
             Assert.Equal(6, Class(5, 1, 0, 0, 0, 1, 0, 0, 0));                 // 6 fall, 2 level: Ridge
             Assert.Equal(2, Class(5, 1, 2, 2, 2, 1, 2, 2, 2));                 // 6 rise, 2 level: Valley
+
+            // A flat 5 x 5 grid (cell 10) with a spike of 40 at (20,20): the four faces round it, 5, 6, 9 and 10 (whose
+            // corner A is the spike), each see it and classify alike.
+            var spike = Host.Grid(5, 5, 10, (x, y) => x == 20 && y == 20 ? 40 : 0);
+            var classes = Host.Solve<CastorGeomorphonAnalysisComponent>(("Mesh", spike)).Items<int>("Classifications");
+            Assert.Equal(new[] { 6, 6, 6, 6 }, new[] { 5, 6, 9, 10 }.Select(i => classes[i]));
         }
 
         [Fact]

@@ -66,8 +66,9 @@ namespace Geomorphon2
             public List<Point3d> GetProxPoints(Point3d target, double radius, ref List<PointNode> nodes)
             {
                 List<Point3d> points = new List<Point3d>();
-                // The starting vertex is marked visited but its own point is never added, so the
-                // result holds only its reachable neighbours within the radius.
+                // The starting vertex is marked visited, and its own point is added when it lies
+                // within the radius, like its reachable neighbours.
+                if (Base.DistanceTo(target) <= radius) points.Add(Base);
                 List<int> indexes = new List<int>() { Index };
                 foreach (int i in Links)
                 {
@@ -312,8 +313,7 @@ namespace Geomorphon2
                     center /= 3;
                 }
                 // The search starts from corner A of the face but measures the radius from the
-                // face center, so corner A itself is only included if another neighbour links back
-                // to it.
+                // face center, so corner A is included when it lies within the radius.
                 morphons.Add(new Morphon(center, nodes[mesh.Faces[i].A].GetProxPoints(center, maxRadius, ref nodes), threshold, minRadius));
             }
 

@@ -122,18 +122,17 @@ namespace CastorPlugin
 
                     int neighborIndex = neighborRow * cols + neighborCol;
 
-                    // Distances are measured in grid steps, not world units. A diagonal step costs
-                    // sqrt(2), about 1.414, and a straight step costs 1.
-                    double distDiff = Math.Abs(neighborCol - currentCol);
-                    double rowDiff = Math.Abs(neighborRow - currentRow);
+                    // A step's run is the plan distance between its two vertices, in the mesh's
+                    // units: on a 10-unit grid a straight step costs 10 and a diagonal about 14.14.
+                    double distDiff = mesh.Vertices[neighborIndex].X - mesh.Vertices[currentIndex].X;
+                    double rowDiff = mesh.Vertices[neighborIndex].Y - mesh.Vertices[currentIndex].Y;
 
                     double slope = Math.Abs(mesh.Vertices[neighborIndex].Z - mesh.Vertices[currentIndex].Z);
                     double dist = Math.Sqrt(distDiff * distDiff + rowDiff * rowDiff);
 
-                    // The height difference is divided by the step distance in grid units. A rise
-                    // of 0.5 on a diagonal gives about 0.354, which is then compared with
-                    // maxSlope.
-                    if ((slope / dist) > maxSlope)
+                    // The grade in percent, 100 x rise / run, is compared with maxSlope. A rise of
+                    // 1 on a 10-unit straight step gives 10.
+                    if ((100 * slope / dist) > maxSlope)
                         continue;
 
                     double tentativeGScore = gScore[currentIndex] + dist;

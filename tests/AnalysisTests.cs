@@ -85,25 +85,28 @@ namespace CastorPlugin.Tests
         public void ShortestWalk_FollowsTheDiagonalOnAFlatGrid()
         {
             // 3 x 4 grid of cell 2: cols = ceil(6 / 2) + 1 = 4 (from the Y extent), so vertex 11 is row 2,
-            // col 3. The world-unit heuristic pulls the search along the diagonal 0 -> 5 -> 10, then one
-            // step to 11; the end 11.6 is truncated to 11.
+            // col 3. Two diagonals and a straight step, 2 + 2 x 2.83 long; of the walks that long, the search
+            // takes the lower index first: 0 -> 5 -> 6 -> 11. The end 11.6 is truncated to 11.
             var mesh = Host.Grid(3, 4, 2, (x, y) => 0);
             var c = Host.Solve<CastorMeshShortestWalkComponent>(("Mesh", mesh), ("Threshold", 8.0), ("Resolution", 2.0), ("Start", 0.0), ("End", 11.6));
-            Assert.Equal(new[] { 0.0, 5, 10, 11 }, c.Items<double>("Path Indices"));
+            Assert.Equal(new[] { 0.0, 5, 6, 11 }, c.Items<double>("Path Indices"));
         }
 
         [Fact]
         public void ShortestWalk_IsBlockedByTheSlopeThreshold()
         {
-            // 3 x 3 grid, cell 1, wall of height 5 across x = 1 (vertices 3, 4, 5); walk 0 -> 6 across it.
-            // The rise is divided by the step in grid units: 5 straight, 5 / sqrt 2 = 3.54 diagonally.
-            var wall = Host.Grid(3, 3, 1, (x, y) => x == 1 ? 5 : 0);
-            var gap = Host.Grid(3, 3, 1, (x, y) => x == 1 && y < 2 ? 5 : 0);
-            List<double> Walk(Mesh m, double t) => Host.Solve<CastorMeshShortestWalkComponent>(("Mesh", m), ("Threshold", t), ("Resolution", 1.0), ("Start", 0.0), ("End", 6.0)).Items<double>("Path Indices");
-            Assert.Empty(Walk(wall, 3));                           // every step onto the wall is too steep
-            Assert.Equal(new[] { 0.0, 4, 6 }, Walk(wall, 4));      // only the diagonals climb
-            Assert.Equal(new[] { 0.0, 3, 6 }, Walk(wall, 6));      // straight over
-            Assert.Equal(new[] { 0.0, 1, 5, 7, 6 }, Walk(gap, 3)); // round through the gap at vertex 5
+            // Cell 10; each step's grade in percent, 100 x rise / plan run, against Threshold.
+            List<double> Walk(Mesh m, double t, double start, double end) => Host.Solve<CastorMeshShortestWalkComponent>(("Mesh", m),
+                ("Threshold", t), ("Resolution", 10.0), ("Start", start), ("End", end)).Items<double>("Path Indices");
+            // A 5 x 3 ramp rising 2 a column (20 %, and 14 % on the diagonals): no walk keeps under 8 %.
+            Assert.Empty(Walk(Host.Grid(5, 3, 10, (x, y) => x / 5), 8, 1, 13));
+            // 3 x 3, a wall of 5 across x = 10 (vertices 3, 4, 5), walk 0 -> 6: 50 % straight, 35 % diagonally.
+            var wall = Host.Grid(3, 3, 10, (x, y) => x == 10 ? 5 : 0);
+            Assert.Equal(new[] { 0.0, 4, 6 }, Walk(wall, 40, 0, 6)); // only the diagonals climb
+            Assert.Equal(new[] { 0.0, 3, 6 }, Walk(wall, 60, 0, 6)); // straight over
+            // 9 x 5, a wall of 5 on column 4 open at the north row only: 0 -> 40 by the eight diagonals through the gap.
+            var gap = Host.Grid(9, 5, 10, (x, y) => x == 40 && y < 40 ? 5 : 0);
+            Assert.Equal(new[] { 0.0, 6, 12, 18, 24, 28, 32, 36, 40 }, Walk(gap, 8, 0, 40));
         }
 
         [Fact]

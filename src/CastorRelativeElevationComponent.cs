@@ -90,9 +90,9 @@ namespace CastorPlugin
 
             double bboxX = bbox.Max.X - bbox.Min.X;
             double bboxY = bbox.Max.Y - bbox.Min.Y;
-            // This is the average grid spacing. For example, a 100 x 50 box with 11 columns and 6
-            // rows gives 150 / 17, about 8.82.
-            double averageGSD = Math.Round((bboxX + bboxY) / (columns + rows), 2);
+            // This is the average grid spacing over the intervals. For example, a 100 x 50 box
+            // with 11 columns and 6 rows gives 150 / 15 = 10.
+            double averageGSD = Math.Round((bboxX + bboxY) / (columns + rows - 2), 2);
 
             // A grid of rows x columns vertices has (rows - 1) x (columns - 1) quad faces. Any
             // mismatch falls back to the TIN search.
@@ -131,7 +131,7 @@ namespace CastorPlugin
                     if (useFaces) //Use face centers for grid mesh
                     {
                         // The search distance is converted to a radius in grid cells. For example,
-                        // 100 / 8.82 rounds to 11 cells.
+                        // 100 / 10 gives 10 cells.
                         neighborPoints.AddRange(Core.GetNeighborPointsGrid(inputMesh, i, (int)Math.Round(searchDistance / averageGSD), rows - 1, columns - 1, circleNeighborhood));
                     }
                     else //Use mesh vertices for grid mesh

@@ -39,11 +39,10 @@ namespace CastorPlugin
             // If numCells is greater than both the number of rows and columns in the mesh, return all face centers in the mesh.
             if (numCells > rows && numCells > cols)
             {
-                // The whole-mesh shortcut includes the centre face itself, so callers get every
-                // face centre, not neighbours only.
+                // The whole-mesh shortcut leaves out the centre face itself, as the normal path does.
                 for (int i = 0; i < mesh.Faces.Count; i++)
                 {
-                    neighborPoints.Add(mesh.Faces.GetFaceCenter(i));
+                    if (i != index) neighborPoints.Add(mesh.Faces.GetFaceCenter(i));
                 }
                 return neighborPoints;
             }
@@ -149,7 +148,7 @@ namespace CastorPlugin
             {
                 for (int i = 0; i < mesh.Vertices.Count; i++)
                 {
-                    neighborPoints.Add((Point3d)mesh.Vertices[i]);
+                    if (i != index) neighborPoints.Add((Point3d)mesh.Vertices[i]);
                 }
                 return neighborPoints;
             }

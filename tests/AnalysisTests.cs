@@ -152,7 +152,7 @@ namespace CastorPlugin.Tests
         [Fact]
         public void RelativeElevation_ComparesEachFaceWithItsGridNeighbours()
         {
-            // Bump grid: 4 columns, 3 rows, average spacing round(5 / 7, 2) = 0.71, distance 1 -> 1 cell.
+            // Bump grid: 4 columns, 3 rows, average spacing 5 / 5 = 1, distance 1 -> 1 cell.
             // Circle of faces (rows 2, cols 3): faces 0, 1, 4, 5 have 2 neighbours, 2 and 3 have 3.
             // Face 2 (height 1) sees faces 0 (1), 3 (1), 4 (0): mean 2/3; face 4 (0) sees 5 (0), 2 (1): mean 0.5.
             var c = Host.Solve<CastorRelativeElevationComponent>(("Mesh", Bump()), ("Distance", 1.0));
@@ -189,14 +189,18 @@ namespace CastorPlugin.Tests
             Assert.Equal(8, count[4]);
             Assert.Equal(4 / 3.0, Run(Bump(), "Mean", 1, false, false)[0], 9);
 
-            // Distance 4 -> 6 cells, more than rows and columns: every vertex, the centre included (mean 4/12).
-            Assert.Equal(12, Run(Bump(), "Count", 4, false, true)[4]);
-            Assert.Equal(1 / 3.0, Run(Bump(), "Mean", 4, false, true)[4], 9);
+            // A 7 x 7 grid of cell 10 (spacing 120 / 12 = 10), flat but for 24 at the centre vertex 24. Distance 30 is
+            // 3 cells: the 28 vertices within 3 of it. Distance 100 is 10 cells, more than rows and columns: every
+            // other vertex, 48, the centre left out, so its difference is 24.
+            var spike = Host.Grid(7, 7, 10, (x, y) => x == 30 && y == 30 ? 24 : 0);
+            Assert.Equal(28, Run(spike, "Count", 30, false, true)[24]);
+            Assert.Equal(48, Run(spike, "Count", 100, false, true)[24]);
+            Assert.Equal(24, Run(spike, "Difference", 100, false, true)[24], 9);
             // Distance 0.3 -> 0 cells: the point itself only.
             Assert.Equal(1, Run(Bump(), "Count", 0.3, true, true)[2]);
             Assert.Equal(0, Run(Bump(), "Difference", 0.3, true, true)[2], 9);
 
-            // TIN (8 faces, not a 3 x 3 grid's 4), spacing 0.67, rings out to 1.2 in plan: face 0 (height 1/3)
+            // TIN (8 faces, not a 3 x 3 grid's 4), spacing 1, rings out to 1.2 in plan: face 0 (height 1/3)
             // reaches faces 1, 3 (2/3) and, a ring further, 2 (1/3) and 4 (4/3), but not 6, 1.41 away (mean 3/4);
             // face 1 (2/3) reaches 0 (1/3), 4 (4/3), 3 (2/3) and 5 (5/3) (mean 1).
             Near(new[] { 4.0, 4 }, Run(Tin(), "Count", 1.2, true, true).Take(2));

@@ -242,9 +242,9 @@ namespace CastorPlugin
                 // Only XY is compared because the eye point has been raised by the view height, so
                 // its Z no longer matches a terrain point.
                 if (newCenterPoint.X == target.X && newCenterPoint.Y == target.Y) continue; //exclude the origin point
-                // Aiming 0.1 below the target makes the ray end just under the surface, so it
-                // still crosses the terrain at the target when nothing blocks it.
-                Point3d lowerTarget = new Point3d(target.X, target.Y, target.Z - 0.1);
+                // The ray runs through the target and a tenth of its length beyond, so on open
+                // ground it first meets the terrain at the target itself.
+                Point3d lowerTarget = target + (target - newCenterPoint) * 0.1;
                 Line ray = new Line(newCenterPoint, lowerTarget);
                 Point3d[] intersect = Intersection.MeshLine(mesh, ray);
                 // The target counts as visible only if the first returned hit lies within

@@ -279,6 +279,16 @@ namespace CastorPlugin.Tests
             Near(new[] { 1.0 }, c.Items<double>("Ratio"));
             Assert.Empty(c.Items<double>("BoundaryAdjustment"));
 
+            // Flat 21 x 21 ground of cell 10, from its centre vertex, eye 1.5 up: the 56 vertices 95..105 away are all
+            // seen, the ray meeting the ground at each.
+            var flat = Host.Grid(21, 21, 10, (x, y) => 0);
+            var centre = Host.Grid(2, 2, 1, (x, y) => 0);
+            centre.Transform(Transform.Translation(new Vector3d(100, 100, 0)));
+            c = Host.Solve<CastorViewshedRangeComponent>(("Search Mesh", centre), ("Context Mesh", flat), ("Distance", 100.0),
+                ("Threshold", 5.0), ("Use Faces", false), ("Adjust Boundary", false));
+            Near(new[] { 56.0 }, c.Items<double>("NeighborCount").Take(1));
+            Near(new[] { 56.0 }, c.Items<double>("VisibleNeighborCount").Take(1));
+
             // Horizon 0.9 (ring 0.3..1.5): the 4 corners of the first cell, 1.41 away, all seen; the point is
             // over one horizon from every edge (1 / 0.9 clamps to 1), so the factor is 1.
             c = Range(0, ("Distance", 0.9), ("Threshold", 0.6));

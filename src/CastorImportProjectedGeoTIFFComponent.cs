@@ -91,11 +91,11 @@ namespace CastorPlugin
             nativeResolution = (nativeResoX + nativeResoY) / 2;
 
             // Target resolution calculation
-            int targetWidth = (int)Math.Ceiling(Math.Abs(endLon - startLon) / targetResolution);
+            int targetWidth = Math.Max(1, (int)Math.Floor(Math.Abs(endLon - startLon) / targetResolution + 1e-9)) + 1;
             // Grid step is the extent over (count - 1) so the first and last samples land on the
-            // start and end coordinates. Example: extent 1000 at resolution 100 gives 10 samples
-            // spaced about 111.1 apart.
-            int targetHeight = (int)Math.Ceiling(Math.Abs(endLat - startLat) / targetResolution);
+            // start and end coordinates; the count is one more than the whole cells that fit.
+            // Example: extent 1000 at resolution 100 gives 11 samples spaced 100 apart.
+            int targetHeight = Math.Max(1, (int)Math.Floor(Math.Abs(endLat - startLat) / targetResolution + 1e-9)) + 1;
             double targetResoX = Math.Abs(endLon - startLon) / (targetWidth - 1);
             double targetResoY = Math.Abs(endLat - startLat) / (targetHeight - 1);
 

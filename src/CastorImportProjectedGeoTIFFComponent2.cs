@@ -149,10 +149,10 @@ namespace CastorPlugin
             double xSpacing = Abs(lon2 - lon1) / (width - 1);
             double ySpacing = Abs(lat2 - lat1) / (height - 1);
             nativeResolution = (xSpacing + ySpacing) / 2;
-            // Example: an extent of 1000 at target 100 gives 10 cells, so the target spacing is
-            // 1000/9, about 111.
-            int targetWidth = (int)Ceiling(Abs(lon2 - lon1) / targetResolution);
-            int targetHeight = (int)Ceiling(Abs(lat2 - lat1) / targetResolution);
+            // Example: an extent of 1000 at target 100 gives 10 cells, so 11 samples and a target
+            // spacing of 100.
+            int targetWidth = Max(1, (int)Floor(Abs(lon2 - lon1) / targetResolution + 1e-9)) + 1;
+            int targetHeight = Max(1, (int)Floor(Abs(lat2 - lat1) / targetResolution + 1e-9)) + 1;
             double targetXSpacing = Abs(lon2 - lon1) / (targetWidth - 1);
             double targetYSpacing = Abs(lat2 - lat1) / (targetHeight - 1);
 
@@ -166,17 +166,17 @@ namespace CastorPlugin
                 targetYSpacing = ySpacing;
             }
 
-            var resetlist = ResampleBilinear(elevations, width, height, targetWidth, targetHeight).ToList();
-
-            // Any sample whose magnitude exceeds the threshold is treated as nodata and replaced
-            // with the fill value, so large no-data markers do not become spikes.
-            for (int i = 0; i < resetlist.Count; i++)
+            // Any raster value whose magnitude exceeds the threshold is treated as nodata and
+            // replaced with the fill value before resampling, so large no-data markers do not
+            // become spikes or pits.
+            for (int i = 0; i < elevations.Length; i++)
             {
-                if (Math.Abs(resetlist[i]) > thresholdValue)
+                if (Math.Abs(elevations[i]) > thresholdValue)
                 {
-                    resetlist[i] = (float)fillValue;
+                    elevations[i] = (float)fillValue;
                 }
             }
+            var resetlist = ResampleBilinear(elevations, width, height, targetWidth, targetHeight).ToList();
             var geoList = new List<Point3d>();
             // The frame is pushed out by half a pixel on every side because the corner coordinates
             // are taken as pixel centres.

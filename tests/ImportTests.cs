@@ -224,13 +224,25 @@ namespace CastorPlugin.Tests
         [Fact]
         public void ImportProjectedGeoTIFF2_ResamplesBilinearlyToCoarserTarget()
         {
-            // 4 x 4 pixels of 10, value col^2 + 10 row^2; extent 30 at target 11 gives ceil(30/11) = 3 samples a side
+            // 4 x 4 pixels of 10, value col^2 + 10 row^2; extent 30 at target 11 fits 2 whole cells, so 3 samples a side
             // spaced 15, at source positions 0, 1.5, 3: col part 0, 2.5, 9 and row part 0, 25, 90 (rows from north).
             string file = Write(4, 4, (c, r) => c * c + 10 * r * r, 0, 40, 10);
             var c1 = Host.Solve<CastorImportProjectedGeoTIFFComponent2>(("File", file), ("Resolution", 11.0));
             double[] f = { 0, 2.5, 9 }, g = { 0, 25, 90 };
             AssertGrid(c1.Item<Mesh>("Mesh"), 3, 3, 5, 5, 15, 15, (i, j) => f[i] + g[2 - j]);
             Assert.Equal(10, c1.Item<double>("Resolution"), 9);
+        }
+
+        [Fact]
+        public void ImportProjectedGeoTIFF_TargetEqualToThePixelsKeepsTheNativeGrid()
+        {
+            // 7 x 7 pixels of 10 (centres 5..65, 60 apart), value 1 + col + 10 row: Resolution 10 fits 6 cells, so both
+            // classes give the 7 x 7 native grid, 10 apart.
+            string file = Write(7, 7, (c, r) => 1 + c + 10 * r, 0, 70, 10);
+            AssertGrid(Host.Solve<CastorImportProjectedGeoTIFFComponent>(("File", file), ("Resolution", 10.0)).Item<Mesh>("Mesh"),
+                7, 7, 5, 5, 10, 10, (i, j) => 1 + i + 10 * (6 - j));
+            AssertGrid(Host.Solve<CastorImportProjectedGeoTIFFComponent2>(("File", file), ("Resolution", 10.0)).Item<Mesh>("Mesh"),
+                7, 7, 5, 5, 10, 10, (i, j) => 1 + i + 10 * (6 - j));
         }
 
         [Fact]
@@ -267,6 +279,11 @@ namespace CastorPlugin.Tests
             Assert.Equal(new double[] { -1, 10, 8, -1 }, set.Item<Mesh>("Mesh").Vertices.Select(p => p.Z).ToArray());
             var defaults = Host.Solve<CastorImportProjectedGeoTIFFComponent2>(("File", file), ("Resolution", 0.5));
             Assert.Equal(new double[] { 0, 10, 8, -20 }, defaults.Item<Mesh>("Mesh").Vertices.Select(p => p.Z).ToArray());
+            // The raster's own values are replaced before resampling: 6 x 6 pixels of 10 at 50, one at -9999, Threshold
+            // 5000, Fill 50, Resolution 20 (3 samples a side, one between pixels 2 and 3): every vertex at 50.
+            file = Write(6, 6, (x, y) => x == 2 && y == 2 ? -9999 : 50, 0, 60, 10);
+            var resampled = Host.Solve<CastorImportProjectedGeoTIFFComponent2>(("File", file), ("Resolution", 20.0), ("Threshold Value", 5000.0), ("Fill Value", 50.0));
+            Assert.All(resampled.Item<Mesh>("Mesh").Vertices, p => Assert.Equal(50, p.Z, 6));
         }
     }
 }

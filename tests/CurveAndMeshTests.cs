@@ -167,25 +167,6 @@ namespace CastorPlugin.Tests
         }
 
         [Fact]
-        public void GradeCurve_SplitsAtAMiddleControlPointAndSlopesEachPiece()
-        {
-            // (0,0)-(20,0) with control points A (0,0,10), M (10,1,14), B (20,0,6): M is 1 off the middle, so the curve
-            // splits at 0.5. Each 10-long piece, Resolution 2.5: its start GCP, four samples at 1/4 steps rising
-            // linearly, then its end GCP. A curve far from every control point is returned as missing.
-            var c = Host.Solve<CastorGradeCurveComponent>(("Curves", new List<Curve> { Pl(0, 0, 0, 20, 0, 0), Pl(0, 50, 0, 20, 50, 0) }),
-                ("Control Points", new List<Point3d> { new Point3d(0, 0, 10), new Point3d(10, 1, 14), new Point3d(20, 0, 6) }),
-                ("Snap Radius", 5.0), ("Resolution", 2.5));
-            var graded = c.Items<Curve>("Curves").Select(Pts).ToList();
-            Assert.Equal(2, graded.Count);
-            Close(graded[0].Select(p => p.X), 0, 2.5, 5, 7.5, 10, 10);
-            Close(graded[0].Select(p => p.Z), 10, 11, 12, 13, 14, 14);
-            Close(graded[0].Last(), 10, 1, 14);
-            Close(graded[1].Select(p => p.X), 10, 12.5, 15, 17.5, 20, 20);
-            Close(graded[1].Select(p => p.Z), 14, 12, 10, 8, 6, 6);
-            Assert.Equal(50, c.Item<Curve>("Missing Curves").PointAtStart.Y);
-        }
-
-        [Fact]
         public void CurveRelativeToCurve_SamplesReachTheCurveEnd_AndAClosedCurveClosesOnce()
         {
             // Match curve (0,0,0)-(120,0,160), 200 long, sampled every 5: x = 3k at z = 4k. Height 2, Spacing 5: the
@@ -206,23 +187,22 @@ namespace CastorPlugin.Tests
         }
 
         [Fact]
-        public void CurveRelativeToMesh_DrapesCurvesAndPolylines()
+        public void GradeCurve_SplitsAtAMiddleControlPointAndSlopesEachPiece()
         {
-            // Plane z = 1 + x/5 + y/10 on a 3x3 grid (cell 10).
-            var mesh = Host.Grid(3, 3, 10, (x, y) => 1 + x / 5 + y / 10);
-            // Curve mode: (1,5)-(19,5), 18 long at spacing 5: 4 divisions, x = 1, 5.5, 10, 14.5, 19; plus height 2.
-            var c = Host.Solve<CastorMeshMatchCurveComponent>(("Mesh", mesh), ("Curves", Pl(1, 5, 0, 19, 5, 0)),
-                ("Height", 2.0), ("Spacing", 5.0));
-            var curve = Pts(c.Item<Curve>("Curves"));
-            Close(curve.Select(p => p.X), 1, 5.5, 10, 14.5, 19);
-            Close(curve.Select(p => p.Z), 3.7, 4.6, 5.5, 6.4, 7.3);
-            // Polyline mode keeps the corner: the 18-long segment gets 3 interior points, the 3-long one none,
-            // and the last vertex closes it: 6 points.
-            c = Host.Solve<CastorMeshMatchCurveComponent>(("Mesh", mesh), ("Curves", Pl(1, 1, 0, 19, 1, 0, 19, 4, 0)),
-                ("Spacing", 5.0), ("Polyline", true));
-            curve = Pts(c.Item<Curve>("Curves"));
-            Close(curve.Select(p => p.X), 1, 5.5, 10, 14.5, 19, 19);
-            Close(curve.Select(p => p.Z), 1.3, 2.2, 3.1, 4.0, 4.9, 5.2);
+            // (0,0)-(20,0) with control points A (0,0,10), M (10,1,14), B (20,0,6): M is 1 off the middle, so the curve
+            // splits at 0.5. Each 10-long piece, Resolution 2.5: its start GCP, four samples at 1/4 steps rising
+            // linearly, then its end GCP. A curve far from every control point is returned as missing.
+            var c = Host.Solve<CastorGradeCurveComponent>(("Curves", new List<Curve> { Pl(0, 0, 0, 20, 0, 0), Pl(0, 50, 0, 20, 50, 0) }),
+                ("Control Points", new List<Point3d> { new Point3d(0, 0, 10), new Point3d(10, 1, 14), new Point3d(20, 0, 6) }),
+                ("Snap Radius", 5.0), ("Resolution", 2.5));
+            var graded = c.Items<Curve>("Curves").Select(Pts).ToList();
+            Assert.Equal(2, graded.Count);
+            Close(graded[0].Select(p => p.X), 0, 2.5, 5, 7.5, 10, 10);
+            Close(graded[0].Select(p => p.Z), 10, 11, 12, 13, 14, 14);
+            Close(graded[0].Last(), 10, 1, 14);
+            Close(graded[1].Select(p => p.X), 10, 12.5, 15, 17.5, 20, 20);
+            Close(graded[1].Select(p => p.Z), 14, 12, 10, 8, 6, 6);
+            Assert.Equal(50, c.Item<Curve>("Missing Curves").PointAtStart.Y);
         }
 
         [Fact]
@@ -240,6 +220,26 @@ namespace CastorPlugin.Tests
             Assert.All(graded[0], p => Assert.Equal(p.X * 0.4, p.Z, 6));
             Close(graded[1].Last(), 100, 100, 0);
             Assert.All(graded[1], p => Assert.Equal((100 - p.X) * 1.2, p.Z, 6));
+        }
+
+        [Fact]
+        public void CurveRelativeToMesh_DrapesCurvesAndPolylines()
+        {
+            // Plane z = 1 + x/5 + y/10 on a 3x3 grid (cell 10).
+            var mesh = Host.Grid(3, 3, 10, (x, y) => 1 + x / 5 + y / 10);
+            // Curve mode: (1,5)-(19,5), 18 long at spacing 5: 4 divisions, x = 1, 5.5, 10, 14.5, 19; plus height 2.
+            var c = Host.Solve<CastorMeshMatchCurveComponent>(("Mesh", mesh), ("Curves", Pl(1, 5, 0, 19, 5, 0)),
+                ("Height", 2.0), ("Spacing", 5.0));
+            var curve = Pts(c.Item<Curve>("Curves"));
+            Close(curve.Select(p => p.X), 1, 5.5, 10, 14.5, 19);
+            Close(curve.Select(p => p.Z), 3.7, 4.6, 5.5, 6.4, 7.3);
+            // Polyline mode keeps the corner: the 18-long segment gets 3 interior points, the 3-long one none,
+            // and the last vertex closes it: 6 points.
+            c = Host.Solve<CastorMeshMatchCurveComponent>(("Mesh", mesh), ("Curves", Pl(1, 1, 0, 19, 1, 0, 19, 4, 0)),
+                ("Spacing", 5.0), ("Polyline", true));
+            curve = Pts(c.Item<Curve>("Curves"));
+            Close(curve.Select(p => p.X), 1, 5.5, 10, 14.5, 19, 19);
+            Close(curve.Select(p => p.Z), 1.3, 2.2, 3.1, 4.0, 4.9, 5.2);
         }
 
         [Fact]

@@ -89,8 +89,10 @@ namespace CastorPlugin
             for (int a = 0; a < inputCurves.Count; a++)
             {
                 // Division starts at the curve start and includes the ends, and each point is
-                // tagged with the index of the curve it came from.
+                // tagged with the index of the curve it came from. A curve shorter than the
+                // spacing gives no division, so its two ends stand in for it.
                 inputCurves[a].DivideByLength(spacing, true, out Point3d[] points);
+                if (points == null) points = new[] { inputCurves[a].PointAtStart, inputCurves[a].PointAtEnd };
                 curvePoints.AddRange(points);
                 closedCurves.Add(inputCurves[a].IsClosed);
                 foreach (Point3d point in points)
@@ -128,6 +130,13 @@ namespace CastorPlugin
                 // belongs to, since inBounds lost the original indexes.
                 int closedIndex = Point3dList.ClosestIndexInList(curvePoints, inBounds[i]);
                 projectedPointsIndexes.Add(curvePointsIndexes[closedIndex]);
+            }
+
+            // With no curve point over the mesh there is nothing to combine with it.
+            if (projectedPoints.Count == 0)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "No curve points lie within the mesh bounds.");
+                return;
             }
 
             // For each vertex of the input mesh, determine if it is close to one of the control points, and alter its height if below a threshold

@@ -50,6 +50,22 @@ namespace CastorPlugin.Tests
         }
 
         [Fact]
+        public void CompositeMesh_ACurveShorterThanSpacingGivesItsEnds_AndCurvesOffTheMeshWarn()
+        {
+            // A curve 3 long at Spacing 5 stands as its two ends, both in the TIN.
+            var c = Host.Solve<CastorCompositeMeshComponent>(("Mesh", Host.Grid(5, 5, 10, (x, y) => 0)),
+                ("Curves", Pl(20, 15, 11, 20, 18, 11)), ("Spacing", 5.0), ("Threshold", 6.0), ("Slope", 45.0), ("Distance", 12.0));
+            Assert.Empty(c.Errors());
+            var tin = c.Item<Mesh>("TIN Mesh").Vertices.ToList();
+            Assert.Contains(new Point3d(20, 15, 11), tin);
+            Assert.Contains(new Point3d(20, 18, 11), tin);
+            // A curve beyond the mesh has no point to combine with it.
+            c = Host.Solve<CastorCompositeMeshComponent>(("Mesh", Host.Grid(5, 5, 10, (x, y) => 0)), ("Curves", Pl(100, 100, 0, 110, 100, 0)));
+            Assert.Empty(c.Errors());
+            Assert.Equal(new[] { "No curve points lie within the mesh bounds." }, c.Warnings());
+        }
+
+        [Fact]
         public void MeshFromCurves_TriangulatesTheResampledCurves()
         {
             // Two 20-long contours, Resolution 4: 5 points each, x = 0..20 at z 0 and x = 2.5..22.5 at z 5.

@@ -48,7 +48,7 @@ namespace CastorPlugin
             pManager.AddColourParameter("Minor Contour Color", "Minor Color", "Minor contour color swatch.", GH_ParamAccess.item, Color.Gray);
             pManager.AddNumberParameter("Major Contour Width", "Major Width", "Major contour lineweight.", GH_ParamAccess.item, 2);
             pManager.AddNumberParameter("Minor Contour Width", "Minor Width", "Minor contour lineweight.", GH_ParamAccess.item, 1);
-            pManager.AddNumberParameter("Base Elevation", "Base Elevation", "Base Elevation to generate contours. Contours will only generate above this value.", GH_ParamAccess.item, 0);
+            pManager.AddNumberParameter("Base Elevation", "Base Elevation", "Base Elevation to generate contours. Contours will only generate above this value.", GH_ParamAccess.item);
             pManager[7].Optional = true;
             pManager.AddNumberParameter("Max Elevation", "Max Elevation", "Max Elevation to generate contours. Contours will only generate below this value.", GH_ParamAccess.item);
             pManager[8].Optional = true;

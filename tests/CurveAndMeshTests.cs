@@ -161,13 +161,17 @@ namespace CastorPlugin.Tests
         }
 
         [Fact]
-        public void MeshContours_NoneAboveTheMaxElevation()
+        public void MeshContours_NoneAboveTheMaxElevation_AndBelowZeroWithNoBaseElevation()
         {
-            // The pyramid raised to 103..123 with Max Elevation 112: levels from the base elevation 0 every 5 up to
-            // 110 only, so the contours at 105 and 110 and none at 115.
+            // The pyramid raised to 103..123 with Max Elevation 112: levels from 100 every 5 up to 110 only, so the
+            // contours at 105 and 110 and none at 115.
             var pyramid = Host.Grid(5, 5, 10, (x, y) => 123 - Math.Max(Math.Abs(x - 20), Math.Abs(y - 20)));
             var c = Host.Solve<CastorGenerateMeshContoursComponent>(("Mesh", pyramid), ("Contour Interval", 5.0), ("Max Elevation", 112.0));
             Assert.Equal(new[] { 105.0, 110 }, c.Items<Curve>("Major").Concat(c.Items<Curve>("Minor")).Select(k => k.PointAtEnd.Z).OrderBy(z => z));
+            // Lowered to -20..0 with no Base Elevation, the levels start at -20 (the apex level 0 only touches it).
+            pyramid = Host.Grid(5, 5, 10, (x, y) => -Math.Max(Math.Abs(x - 20), Math.Abs(y - 20)));
+            c = Host.Solve<CastorGenerateMeshContoursComponent>(("Mesh", pyramid), ("Contour Interval", 5.0));
+            Assert.Equal(new[] { -20.0, -15, -10, -5 }, c.Items<Curve>("Major").Concat(c.Items<Curve>("Minor")).Select(k => k.PointAtEnd.Z).OrderBy(z => z));
         }
 
         [Fact]

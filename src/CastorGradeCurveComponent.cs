@@ -51,6 +51,11 @@ namespace CastorPlugin {
             if (!DA.GetData(2, ref snapRadius)) return;
             if (!DA.GetData(3, ref resolution)) return;
 
+            if (resolution <= 0) {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Resolution must be greater than zero");
+                return;
+            }
+
             //Split the input curve at each GCP. 
             List<Curve> splitCurves = splitCurvesByGCP(curves, controlPoints, snapRadius);
             List<Curve> gradedCurves = new List<Curve>();
@@ -93,7 +98,6 @@ namespace CastorPlugin {
                 gradedCurveControlPts.Add(splitCurveStart);
                 // Floating-point accumulation can leave the last step just under or over 1, so the
                 // sample at p = 1 may or may not be added before the end point is appended again.
-                // A spacing of zero or less never ends the loop.
                 for (double p = spacing; p <= 1; p += spacing) {
                     Point3d curvePoint = curve.PointAtNormalizedLength(p);
                     // Z follows arc-length fraction: with start Z 10, end Z 14 and p 0.25, Z is

@@ -350,6 +350,7 @@ namespace CastorPlugin.Tests
             Rejects<CastorDisplayMeshComponent>("Number of colors must match the number of mesh faces.", mesh, ("Colors", new[] { Color.Red, Color.Blue }));
             Rejects<CastorGeomorphonAnalysisComponent>("Radius must be greater than zero", mesh, ("Max Radius", 0.0));
             Rejects<CastorGeomorphonAnalysisComponent>("Threshold must be greater than zero", mesh, ("Threshold", 0.0));
+            Rejects<CastorGradeCurveComponent>("Resolution must be greater than zero", curve, ("Control Points", new Point3d(1, 1, 0)), ("Resolution", 0.0));
             Rejects<CastorMeshEditCurveComponent>("Slope angle must be less than 90.", mesh, curve, ("Slope", 90.0));
             Rejects<CastorMeshEditCurveComponent>("Options input must be 0, 1, or 2.", mesh, curve, ("Options", 3.0));
             Rejects<CastorMeshMatchCurveComponent>("Spacing must be 0.1 units or greater.", mesh, curve, ("Spacing", 0.1));

@@ -95,9 +95,9 @@ namespace CastorPlugin {
             //Creates sampling points by raycasting to input mesh. Marks sampling points outside or near edge for special treatment. 
             List<Point3d> sampledPts = new List<Point3d>();
             foreach (Point3d sqPt in squareGrid) {
-                // Raycast
+                // Raycast upward from below the lowest point, so a mesh below zero is hit too
                 Vector3d direction = new Vector3d(0, 0, 1);
-                Ray3d raycaster = new Ray3d(sqPt, direction);
+                Ray3d raycaster = new Ray3d(new Point3d(sqPt.X, sqPt.Y, bb.Min.Z - 1), direction);
 
                 double sourceT = Intersection.MeshRay(inputMesh, raycaster);
                 // MeshRay returns a negative value on a miss; a hit exactly at the ray origin (t =

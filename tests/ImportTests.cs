@@ -158,6 +158,10 @@ namespace CastorPlugin.Tests
             var mesh = c.Item<Mesh>("Mesh");
             AssertGrid(mesh, 3, 3, 1, 1, 7, 7, (i, j) => 5 + 0.1 * (1 + 7 * i) + 0.2 * (1 + 7 * j));
             Assert.Equal(mesh.Vertices.ToList(), c.Items<Point3d>("Points"));
+            // The same plane lowered below z 0 is sampled straight below each point too.
+            source = Host.Grid(3, 3, 10, (x, y) => -10 + 0.1 * x + 0.2 * y);
+            mesh = Host.Solve<CastorGridMeshComponent>(("Mesh", source), ("Resolution", 7.0), ("Offset", 1.0)).Item<Mesh>("Mesh");
+            AssertGrid(mesh, 3, 3, 1, 1, 7, 7, (i, j) => -10 + 0.1 * (1 + 7 * i) + 0.2 * (1 + 7 * j));
         }
 
         [Fact]

@@ -76,14 +76,19 @@ namespace CastorPlugin
             {
                 m_Precision = 0;
             }
+            if (m_Resolution <= 0)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Resolution must be greater than zero");
+                return;
+            }
 
             // Generate polylines from curves, remove duplicates
             List<Point3d> vertices = new List<Point3d>();
             for (int i = 0; i < m_Curves.Count; i++)
             {
                 // Rebuilding to degree 1 with about length / Resolution control points gives
-                // points roughly Resolution apart. A Resolution of 0 makes this division infinite.
-                Curve resampledCurve = m_Curves[i].Rebuild((int)(m_Curves[i].GetLength() / m_Resolution), 1, false);
+                // points roughly Resolution apart; a curve shorter than that keeps its two ends.
+                Curve resampledCurve = m_Curves[i].Rebuild(Math.Max(2, (int)(m_Curves[i].GetLength() / m_Resolution)), 1, false);
                 vertices.AddRange(resampledCurve.ControlPolygon());
             }
             // Add control vertices to vertices
@@ -149,6 +154,11 @@ namespace CastorPlugin
 
             // Delaunay mesh vertices
             m_mesh = Mesh.CreateFromTessellation(uniqueXY, boundaryEdges, Plane.WorldXY, false);
+            if (m_mesh == null)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "The curves could not be triangulated");
+                return;
+            }
             // Normals are rebuilt after tessellation so the output shades consistently.
             m_mesh.RebuildNormals();
             m_mesh.Compact();

@@ -352,6 +352,7 @@ namespace CastorPlugin.Tests
             Rejects<CastorGeomorphonAnalysisComponent>("Threshold must be greater than zero", mesh, ("Threshold", 0.0));
             Rejects<CastorGradeCurveComponent>("Resolution must be greater than zero", curve, ("Control Points", new Point3d(1, 1, 0)), ("Resolution", 0.0));
             Rejects<CastorMeshEditCurveComponent>("Slope angle must be less than 90.", mesh, curve, ("Slope", 90.0));
+            Rejects<GenerateMeshFromCurvesComponent>("Resolution must be greater than zero", curve, ("Resolution", 0.0));
             Rejects<CastorMeshEditCurveComponent>("Options input must be 0, 1, or 2.", mesh, curve, ("Options", 3.0));
             Rejects<CastorMeshMatchCurveComponent>("Spacing must be 0.1 units or greater.", mesh, curve, ("Spacing", 0.1));
             Rejects<CastorMeshMatchCurveOptimizedComponent>("Spacing must be 0.1 units or greater.", mesh, curve, ("Spacing", 0.1));

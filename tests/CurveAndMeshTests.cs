@@ -77,6 +77,12 @@ namespace CastorPlugin.Tests
             Assert.Equal(8, mesh.Faces.Count);
             Assert.Equal(5, mesh.Vertices.Count(p => p.Y == 0 && p.Z == 0));
             Assert.Equal(5, mesh.Vertices.Count(p => p.Y == 10 && p.Z == 5));
+            // A curve 3 long, under Resolution 4, keeps its two ends.
+            c = Host.Solve<GenerateMeshFromCurvesComponent>(("Curves", new List<Curve> { Pl(0, 0, 0, 20, 0, 0), Pl(2.5, 10, 5, 22.5, 10, 5),
+                Pl(10, 20, 8, 13, 20, 8) }), ("Resolution", 4.0));
+            Assert.Empty(c.Errors());
+            Assert.Equal(12, c.Item<Mesh>("Mesh").Vertices.Count);
+            Assert.Contains(new Point3d(13, 20, 8), c.Item<Mesh>("Mesh").Vertices);
         }
 
         [Fact]

@@ -109,9 +109,9 @@ namespace CastorPlugin
 
             // Remove duplicate vertices within tolerance
             List<Point3d> vertices2 = new List<Point3d>();
-            // Only X and Y are rounded, so points at the same rounded XY with different Z survive
-            // Distinct and both go to the tessellator.
-            var decimals = (int)Math.Round(m_Precision);
+            // Only X and Y are rounded, to at most the 15 decimals Math.Round takes; of points at
+            // the same rounded XY, the first one's Z is kept.
+            var decimals = Math.Min(15, (int)Math.Round(m_Precision));
             for (int i = 0; i < vertices.Count; i++)
             {
                 var x = Math.Round(vertices[i].X, decimals);
@@ -123,7 +123,7 @@ namespace CastorPlugin
             // Remove duplicate control points
             List<List<Point3d>> boundaryEdges = new List<List<Point3d>>();
 
-            List<Point3d> uniqueXY = vertices2.Distinct().ToList();
+            List<Point3d> uniqueXY = vertices2.GroupBy(v => (v.X, v.Y)).Select(g => g.First()).ToList();
             List<Point3d> uniqueXYz0 = new List<Point3d>();
             // Boundary vertices take Z from the nearest curve point measured in plan. The
             // flattened copy exists so this lookup ignores height differences.

@@ -93,9 +93,10 @@ namespace CastorPlugin
                 Point3d meshVertex = meshVertices[i];
                 Point3d closestPoint = FindClosestPoint(meshVertex, curvePoints);
 
-                // The 1.1 margin leaves room for the coarse samples being up to half a spacing
-                // from the true closest curve point. This test uses plan distance only.
-                if (new Point3d(meshVertex.X, meshVertex.Y, closestPoint.Z).DistanceTo(closestPoint) > maxDistance * 1.1)
+                // The margin leaves room for half the curve width and for the coarse samples being
+                // up to half a spacing from the true closest curve point. This test uses plan
+                // distance only.
+                if (new Point3d(meshVertex.X, meshVertex.Y, closestPoint.Z).DistanceTo(closestPoint) > maxDistance + curveWidth / 2 + curvePointspacing / 2)
                 {
                     newControlPoints.Add(meshVertex);
                     continue;

@@ -103,6 +103,21 @@ namespace CastorPlugin.Tests
         }
 
         [Fact]
+        public void MeshEditCurve_ReachesVerticesBetweenTheCurveSamplesAndWithinItsWidth()
+        {
+            // Flat grid at 0 (cell 10), Distance 3, slope 45: the curve samples lie 10 apart. A curve at z 10 along
+            // y = 2 from x 5 to 55 is 2 from the vertices x = 10..50 of row 0, though 5.4 from its nearest sample:
+            // they rise to 10 - 2 = 8.
+            var c = Host.Solve<CastorMeshEditCurveComponent>(("Mesh", Host.Grid(7, 2, 10, (x, y) => 0)),
+                ("Curves", Pl(5, 2, 10, 55, 2, 10)), ("Slope", 45.0), ("Distance", 3.0));
+            Close(c.Item<Mesh>("Mesh").Vertices.Select(p => p.Z), 0, 0, 8, 0, 8, 0, 8, 0, 8, 0, 8, 0, 0, 0);
+            // A curve 20 wide along y = -10 takes row 0, at the edge of its width, to its own height.
+            c = Host.Solve<CastorMeshEditCurveComponent>(("Mesh", Host.Grid(7, 2, 10, (x, y) => 0)),
+                ("Curves", Pl(0, -10, 10, 60, -10, 10)), ("Width", 20.0), ("Slope", 45.0), ("Distance", 3.0));
+            Close(c.Item<Mesh>("Mesh").Vertices.Select(p => p.Z), 10, 0, 10, 0, 10, 0, 10, 0, 10, 0, 10, 0, 10, 0);
+        }
+
+        [Fact]
         public void MeshEditCurve_VerticesUnderASlopedCurveTakeItsHeight()
         {
             // A flat 9 x 9 grid at 100 (cell 10) under the line (5,40,100)-(85,40,140), a 50 % grade: each vertex on the

@@ -101,8 +101,9 @@ namespace CastorPlugin
                             // height.
                             double heightOnMesh = Intersection.MeshRay(inputMesh, heightSnap) + meshElevation - downwardSearchRange;
                             // A miss means the point lies outside the mesh footprint. The run
-                            // gathered so far is emitted as its own curve and the point is
-                            // dropped, and the result can no longer be treated as closed.
+                            // gathered so far is emitted as its own curve when it holds two or
+                            // more points, the point is dropped, and the result can no longer be
+                            // treated as closed.
                             if (heightOnMesh < meshElevation - downwardSearchRange)
                             {
                                 isClosed = false;
@@ -113,9 +114,8 @@ namespace CastorPlugin
                                     {
                                         allNewcurves.Add(testCurve);
                                     }
-                                    graded3DCurvePoints.Clear();
-
                                 }
+                                graded3DCurvePoints.Clear();
                                 continue;
                             }
                             graded3DCurvePoints.Add(new Point3d(linePoint.X, linePoint.Y, heightOnMesh));
@@ -143,9 +143,8 @@ namespace CastorPlugin
                                     {
                                         allNewcurves.Add(testCurve);
                                     }
-                                    graded3DCurvePoints.Clear();
-
                                 }
+                                graded3DCurvePoints.Clear();
                                 continue;
                             }
 
@@ -175,9 +174,8 @@ namespace CastorPlugin
                                             {
                                                 allNewcurves.Add(testCurve);
                                             }
-                                            graded3DCurvePoints.Clear();
-
                                         }
+                                        graded3DCurvePoints.Clear();
                                     }
                                     else
                                     {
@@ -213,9 +211,8 @@ namespace CastorPlugin
                                             {
                                                 allNewcurves.Add(testCurve);
                                             }
-                                            graded3DCurvePoints.Clear();
-
                                         }
+                                        graded3DCurvePoints.Clear();
                                         continue;
                                     }
                                     graded3DCurvePoints.Add(new Point3d(linePoint1.X, linePoint1.Y, heightOnMesh));
@@ -236,9 +233,8 @@ namespace CastorPlugin
                                             {
                                                 allNewcurves.Add(testCurve);
                                             }
-                                            graded3DCurvePoints.Clear();
-
                                         }
+                                        graded3DCurvePoints.Clear();
                                     }
                                     else
                                     {

@@ -281,6 +281,14 @@ namespace CastorPlugin.Tests
             curve = Pts(c.Item<Curve>("Curves"));
             Close(curve.Select(p => p.X), 1, 5.5, 10, 14.5, 19, 19);
             Close(curve.Select(p => p.Z), 1.3, 2.2, 3.1, 4.0, 4.9, 5.2);
+            // Over two patches, x 0..10 and 30..50: of the samples x = 5, 15, .., 45, the lone hit at 5 is dropped
+            // at the miss after it, so one curve runs 35..45 and none bridges the gap.
+            var patches = Host.Grid(2, 2, 10, (x, y) => 0);
+            var second = Host.Grid(3, 2, 10, (x, y) => 0);
+            second.Transform(Transform.Translation(new Vector3d(30, 0, 0)));
+            patches.Append(second);
+            c = Host.Solve<CastorMeshMatchCurveComponent>(("Mesh", patches), ("Curves", Pl(5, 5, 0, 45, 5, 0)), ("Spacing", 10.0));
+            Close(Pts(c.Item<Curve>("Curves")).Select(p => p.X), 35, 45);
         }
 
         [Fact]

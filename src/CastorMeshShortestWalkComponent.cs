@@ -157,15 +157,15 @@ namespace CastorPlugin
         }
 
         /// <summary>
-        /// Straight-line distance, inflated by the ratio of the straight-line grade to maxSlope
-        /// multiplied by the distance. When a and b coincide the division gives NaN.
+        /// Plan distance, raised to the run that the rise needs at a grade of maxSlope percent
+        /// where that is longer, so it never overstates the walk left. Zero when a and b coincide.
         /// </summary>
         private static double HeuristicCost(Point3d a, Point3d b, double maxSlope)
         {
-            double dist = a.DistanceTo(b);
-            double slope = Math.Abs((b.Z - a.Z) / dist);
-            double slopePenalty = dist * slope / maxSlope;
-            return dist * (1 + slopePenalty);
+            double dist = new Point3d(a.X, a.Y, 0).DistanceTo(new Point3d(b.X, b.Y, 0));
+            double rise = Math.Abs(b.Z - a.Z);
+            double slopePenalty = 100 * rise / maxSlope;
+            return Math.Max(dist, slopePenalty);
         }
 
 

@@ -93,6 +93,17 @@ namespace CastorPlugin.Tests
         }
 
         [Fact]
+        public void ShortestWalk_IsTheShortestWalkUnderTheThresholdOnRisingGround()
+        {
+            // 3 x 4 grid (cell 10), columns x = 0, 10, 20 at heights (0 0 0 0), (5 10 5 0), (0 0 10 10); Threshold 50.
+            // The shortest walk 0 -> 11 is 0 -> 1 -> 6 -> 11, 10 + 2 x 14.14, not 44.14 through vertex 5 at 10.
+            double[] z = { 0, 0, 0, 0, 5, 10, 5, 0, 0, 0, 10, 10 };
+            var mesh = Host.Grid(3, 4, 10, (x, y) => z[(int)(x / 10) * 4 + (int)(y / 10)]);
+            var c = Host.Solve<CastorMeshShortestWalkComponent>(("Mesh", mesh), ("Threshold", 50.0), ("Resolution", 10.0), ("Start", 0.0), ("End", 11.0));
+            Assert.Equal(new[] { 0.0, 1, 6, 11 }, c.Items<double>("Path Indices"));
+        }
+
+        [Fact]
         public void ShortestWalk_IsBlockedByTheSlopeThreshold()
         {
             // Cell 10; each step's grade in percent, 100 x rise / plan run, against Threshold.

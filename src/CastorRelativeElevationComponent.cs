@@ -149,10 +149,10 @@ namespace CastorPlugin
 
                 //Get relative elevation stats of each face center in reference to its neighbors
                 var neighborTotalElevation = 0.0;
-                // These sentinels assume terrain heights lie between -100000 and 100000. With no
-                // neighbours they are reported as-is, which gives a range of -200000.
-                var maxElevation = -100000.00;
-                var minElevation = 100000.00;
+                // These sentinels lie beyond any terrain height, and with no neighbours they give
+                // way to the point's own height below.
+                var maxElevation = double.MinValue;
+                var minElevation = double.MaxValue;
                 for (var j = 0; j < neighborPoints.Count; j++)
                 {
                     var neighborPoint = neighborPoints[j];
@@ -178,9 +178,10 @@ namespace CastorPlugin
                 }
                 else
                 {
-                    // With no neighbours, the mean falls back to the point's own height, so the
-                    // difference output is 0.
+                    // With no neighbours, the mean, max and min fall back to the point's own
+                    // height, so the difference and range outputs are 0.
                     neighborTotalElevation = centerPoints[i].Z;
+                    maxElevation = minElevation = centerPoints[i].Z;
                 }
                 meanElevationDifferences.Add(centerPoints[i].Z - neighborTotalElevation);
 

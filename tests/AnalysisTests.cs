@@ -173,6 +173,9 @@ namespace CastorPlugin.Tests
             Near(new[] { 0.0, 0, 1, 1, 1, 1 }, c.Items<double>("Range"));
             Near(new[] { 1.0, 1, 1, 1, 1, 1 }, c.Items<double>("Max"));
             Near(new[] { 1.0, 1, 0, 0, 0, 0 }, c.Items<double>("Min"));
+            // The bump a million units up, as in a model in millimetres: the same minima a million higher.
+            c = Host.Solve<CastorRelativeElevationComponent>(("Mesh", Host.Grid(4, 3, 1, (x, y) => 1e6 + (x == 1 && y == 1 ? 4 : 0))), ("Distance", 1.0));
+            Near(new[] { 1e6 + 1, 1e6 + 1, 1e6, 1e6, 1e6, 1e6 }, c.Items<double>("Min"));
         }
 
         [Fact]
@@ -216,10 +219,10 @@ namespace CastorPlugin.Tests
             // face 1 (2/3) reaches 0 (1/3), 4 (4/3), 3 (2/3) and 5 (5/3) (mean 1).
             Near(new[] { 4.0, 4 }, Run(Tin(), "Count", 1.2, true, true).Take(2));
             Near(new[] { 0.75, 1 }, Run(Tin(), "Mean", 1.2, true, true).Take(2));
-            // Within 0.3 nothing: count 0, the own height as mean, and the sentinel range -200000.
+            // Within 0.3 nothing: count 0, the own height as mean, max and min, so range 0.
             Assert.Equal(0, Run(Tin(), "Count", 0.3, true, true)[0]);
             Assert.Equal(1 / 3.0, Run(Tin(), "Mean", 0.3, true, true)[0], 9);
-            Assert.Equal(-200000, Run(Tin(), "Range", 0.3, true, true)[0], 9);
+            Assert.Equal(0, Run(Tin(), "Range", 0.3, true, true)[0], 9);
         }
 
         [Fact]

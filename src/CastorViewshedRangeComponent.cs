@@ -247,9 +247,10 @@ namespace CastorPlugin
                 Point3d lowerTarget = target + (target - newCenterPoint) * 0.1;
                 Line ray = new Line(newCenterPoint, lowerTarget);
                 Point3d[] intersect = Intersection.MeshLine(mesh, ray);
-                // The target counts as visible only if the first returned hit lies within
-                // threshold of it; callers use the default of 5 model units.
-                if (intersect != null && intersect.Length != 0 && intersect[0].DistanceTo(target) < threshold) visiblePoints.Add(target);
+                // The target counts as visible only if the hit nearest the eye, taken by sorting
+                // since the hits need not come in order along the ray, lies within threshold of it;
+                // callers use the default of 5 model units.
+                if (intersect != null && intersect.Length != 0 && intersect.OrderBy(p => p.DistanceTo(newCenterPoint)).First().DistanceTo(target) < threshold) visiblePoints.Add(target);
             }
             return visiblePoints;
         }

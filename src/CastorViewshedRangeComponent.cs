@@ -159,7 +159,7 @@ namespace CastorPlugin
                 {
                     double dX = Math.Min(searchVertices[currentSearchVertex].X - contextBoundingBox.Min.X, contextBoundingBox.Max.X - searchVertices[currentSearchVertex].X) / horizonDistance; //normalize X distance
                     double dY = Math.Min(searchVertices[currentSearchVertex].Y - contextBoundingBox.Min.Y, contextBoundingBox.Max.Y - searchVertices[currentSearchVertex].Y) / horizonDistance; //normalize Y distance
-                    if (dX < horizonDistance || dY < horizonDistance)
+                    if (dX < 1 || dY < 1)
                     {
                         // Clamping to 1 keeps Acos defined; a point at least one horizon distance
                         // from both edges gives Acos(1) = 0 on each axis and a factor of 1.

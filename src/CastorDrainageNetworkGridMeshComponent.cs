@@ -187,7 +187,7 @@ namespace CastorPlugin
             List<Line> drainageNetwork = new List<Line>();
 
             // Iterate through each vertex to determine drainage direction
-            for (int i = 0; i < mesh.TopologyVertices.Count; i++)
+            for (int i = 0; i < mesh.Vertices.Count; i++)
             {
                 // Determine the downstream vertex for drainage
                 int downstreamVertex = GetDownstreamVertex(mesh, i, cols, rows);

@@ -304,7 +304,7 @@ namespace CastorPlugin
 
         public static float[] ReadElevation(string path)
         {
-            var tif_in = Tiff.Open(path, "r") ?? throw new Exception("Failed to open GeoTIFF");
+            using var tif_in = Tiff.Open(path, "r") ?? throw new Exception("Failed to open GeoTIFF");
 
             int width = tif_in.GetField(TiffTag.IMAGEWIDTH)[0].ToInt();
             int height = tif_in.GetField(TiffTag.IMAGELENGTH)[0].ToInt();

@@ -90,6 +90,8 @@ namespace CastorPlugin
                         // Example: a 95-unit plan length with spacing 10 gives 10 divisions, i.e.
                         // 11 points including both ends.
                         int numPoints = (int)System.Math.Ceiling(project2dcurve.GetLength() / spacing);
+                        // A curve with no length in plan, such as a vertical line, has nothing to grade.
+                        if (numPoints == 0) continue;
                         foreach (double param in project2dcurve.DivideByCount(numPoints, true))
                         {
                             Point3d linePoint = project2dcurve.PointAt(param);

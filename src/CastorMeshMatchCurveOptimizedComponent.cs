@@ -72,6 +72,7 @@ namespace CastorPlugin
 
             List<Curve> allNewgradedcurves = new List<Curve>();
             List<Curve> allNewadjustedcurves = new List<Curve>();
+            double meshBottom = inputMesh.GetBoundingBox(true).Min.Z - 1;
             foreach (Curve componentCurve in inputCurves)
             {
                 // The orientation is normalised to run from the higher end to the lower end before
@@ -93,15 +94,16 @@ namespace CastorPlugin
 
                 double length = project2dcurve.GetLength();
                 int numPoints = (int)System.Math.Ceiling(length / spacing);
+                // A curve with no length in plan, such as a vertical line, has nothing to grade.
+                if (numPoints == 0) continue;
                 foreach (double param in project2dcurve.DivideByCount(numPoints, true))
                 {
                     Point3d linePoint = project2dcurve.PointAt(param);
-                    // Rays start at Z = 0 of the projection and only look upward, so where the
-                    // mesh lies below zero or the ray misses, the closest mesh point's Z is used
-                    // instead.
-                    Ray3d heightSnap = new Ray3d(linePoint, new Vector3d(0, 0, 1));
-                    double heightOnMesh = Intersection.MeshRay(inputMesh, heightSnap);
-                    if (heightOnMesh < 0)
+                    // Rays start below the lowest mesh point and look upward; where the ray
+                    // misses, the closest mesh point's Z is used instead.
+                    Ray3d heightSnap = new Ray3d(new Point3d(linePoint.X, linePoint.Y, meshBottom), new Vector3d(0, 0, 1));
+                    double heightOnMesh = Intersection.MeshRay(inputMesh, heightSnap) + meshBottom;
+                    if (heightOnMesh < meshBottom)
                     {
                         heightOnMesh = inputMesh.ClosestPoint(linePoint).Z;
                     }
@@ -221,7 +223,7 @@ namespace CastorPlugin
             // Runs of same-sign flagged points are grouped. When a run ends, its mean offset is
             // removed from it, and the longest run's end index is kept for the outward passes
             // below.
-            for (int i = 0; i < adjustment.Count - 1; i++)
+            for (int i = 0; i < adjustment.Count; i++)
             {
                 if (adjustmentAreaList[i] == 1)
                 {

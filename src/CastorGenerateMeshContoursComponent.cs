@@ -41,7 +41,7 @@ namespace CastorPlugin
         {
             pManager.AddMeshParameter("Mesh", "Mesh", "Input mesh.", GH_ParamAccess.item);
             // Despite the description, this value is a multiplier: a major contour falls every
-            // Major × Minor units of height above zmin.
+            // Major × Minor units of height above zmin, or above 0 when no Base Elevation is given.
             pManager.AddNumberParameter("Major Contour Interval", "Major Contour Interval", "Every Nth contour will be a major contour.", GH_ParamAccess.item, 5);
             pManager.AddNumberParameter("Minor Contour Interval", "Contour Interval", "Distance between each contour.", GH_ParamAccess.item, 5);
             pManager.AddColourParameter("Major Contour Color", "Major Color", "Major contour color swatch.", GH_ParamAccess.item, Color.DarkSlateGray);
@@ -110,7 +110,7 @@ namespace CastorPlugin
             // with interval 5 gives maxZ 18, zcount ceil(16 / 5) = 4, and zmin floor(2 / 5) * 5 =
             // 0.
             int zcount = (int)(Math.Ceiling((maxZ - Math.Floor(brect.Min.Z)) / m_MinorTick));
-            int zmin = (int)(Math.Floor(Math.Floor(brect.Min.Z) / m_MinorTick) * m_MinorTick);
+            double zmin = Math.Floor(Math.Floor(brect.Min.Z) / m_MinorTick) * m_MinorTick;
             // When a base elevation is given it replaces the snapped minimum, so contour levels
             // are measured from floor(m_MinElev) rather than from a multiple of the interval.
             if (m_MinElev != -10001) { zmin = (int)Math.Floor(m_MinElev); zcount = (int)Math.Ceiling((maxZ - zmin) / m_MinorTick); }
@@ -123,9 +123,10 @@ namespace CastorPlugin
             Curve[] contours_generated = Mesh.CreateContourCurves(m_Mesh, from, to, m_MinorTick, tolerance);
             foreach (Curve contour in contours_generated)
             {
-                // Height is taken from the curve end point relative to zmin, which the major test
-                // uses as its reference level.
-                double contourHeight = contour.PointAtEnd.Z - zmin;
+                // Height is taken from the curve end point relative to the major test's reference
+                // level: zmin when a Base Elevation is given, else 0. It is taken as a distance, so
+                // the test below holds for levels below 0 as well.
+                double contourHeight = Math.Abs(contour.PointAtEnd.Z - (m_MinElev != -10001 ? zmin : 0));
                 if (m_MajorTick <= 1) { majorContours.Add(contour); continue; }
                 else if ((Math.Abs(contourHeight % (m_MajorTick * m_MinorTick)) < tolerance) || Math.Abs((contourHeight % (m_MajorTick * m_MinorTick)) - (m_MajorTick * m_MinorTick)) < tolerance) { majorContours.Add(contour); continue; }
                 minorContours.Add(contour);

@@ -182,7 +182,7 @@ namespace CastorPlugin.Tests
         }
 
         [Fact]
-        public void MeshContours_NoneAboveTheMaxElevation_AndBelowZeroWithNoBaseElevation()
+        public void MeshContours_NoneAboveTheMaxElevation_AndWithNoBaseElevationTheLevelsCountFromZero()
         {
             // The pyramid raised to 103..123 with Max Elevation 112: levels from 100 every 5 up to 110 only, so the
             // contours at 105 and 110 and none at 115.
@@ -193,6 +193,16 @@ namespace CastorPlugin.Tests
             pyramid = Host.Grid(5, 5, 10, (x, y) => -Math.Max(Math.Abs(x - 20), Math.Abs(y - 20)));
             c = Host.Solve<CastorGenerateMeshContoursComponent>(("Mesh", pyramid), ("Contour Interval", 5.0));
             Assert.Equal(new[] { -20.0, -15, -10, -5 }, c.Items<Curve>("Major").Concat(c.Items<Curve>("Minor")).Select(k => k.PointAtEnd.Z).OrderBy(z => z));
+            // With no Base Elevation the levels are multiples of the interval and every Nth of them counted from 0 is
+            // major: at 103..123 every 2.5 with every 4th major, and at 107..133 (inner ring 120) every 5, every 2nd.
+            pyramid = Host.Grid(5, 5, 10, (x, y) => 123 - Math.Max(Math.Abs(x - 20), Math.Abs(y - 20)));
+            c = Host.Solve<CastorGenerateMeshContoursComponent>(("Mesh", pyramid), ("Major Contour Interval", 4.0), ("Contour Interval", 2.5));
+            Assert.Equal(new[] { 110.0, 120 }, c.Items<Curve>("Major").Select(k => k.PointAtEnd.Z));
+            Assert.Equal(new[] { 105.0, 107.5, 112.5, 115, 117.5, 122.5 }, c.Items<Curve>("Minor").Select(k => k.PointAtEnd.Z));
+            pyramid = Host.Grid(5, 5, 10, (x, y) => 133 - 1.3 * Math.Max(Math.Abs(x - 20), Math.Abs(y - 20)));
+            c = Host.Solve<CastorGenerateMeshContoursComponent>(("Mesh", pyramid), ("Major Contour Interval", 2.0), ("Contour Interval", 5.0));
+            Assert.Equal(new[] { 110.0, 120, 130 }, c.Items<Curve>("Major").Select(k => k.PointAtEnd.Z));
+            Assert.Equal(new[] { 115.0, 125 }, c.Items<Curve>("Minor").Select(k => k.PointAtEnd.Z));
         }
 
         [Fact]

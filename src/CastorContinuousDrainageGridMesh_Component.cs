@@ -176,12 +176,12 @@ namespace CastorPlugin
                         basinMesh.Append(tempMesh);
                     }
                 }
-                double zMeshTop = meshBox.Min.Z;
+                double zMeshBottom = meshBox.Min.Z;
                 double rayOffset = 2.0;
                 // The ray starts below the lowest point of both the terrain and the flattened
                 // basin mesh at Z = 0. For example, Min.Z = -5 gives rayZ = -17, Min.Z = 5 gives
                 // -7, and Min.Z = 0 gives -2.
-                double rayZ = zMeshTop -  rayOffset * System.Math.Abs(meshBox.Min.Z) - rayOffset;
+                double rayZ = zMeshBottom -  rayOffset * System.Math.Abs(meshBox.Min.Z) - rayOffset;
                 for (int i = 0; i < mesh.Vertices.Count; i++)
                 {
                     Point3d originPt = new Point3d(mesh.Vertices[i].X, mesh.Vertices[i].Y, rayZ);
@@ -214,16 +214,16 @@ namespace CastorPlugin
                     vertexFinalOutlet[vertexIndex] = -100;
                 }
             }
-            List<int> temp_OutputVertexFinalOutlet = new List<int>();
+            List<int> outputVertexFinalOutlet = new List<int>();
             for (int i = 0; i < mesh.Vertices.Count; i++)
             {
-                int tempvertexFinalOutlet = vertexFinalOutlet[i];
+                int finalOutlet = vertexFinalOutlet[i];
                 // For output, a vertex with no resolved outlet is reported as its own outlet.
-                if (tempvertexFinalOutlet == -1)
+                if (finalOutlet == -1)
                 {
-                    tempvertexFinalOutlet = i;
+                    finalOutlet = i;
                 }
-                temp_OutputVertexFinalOutlet.Add(tempvertexFinalOutlet);
+                outputVertexFinalOutlet.Add(finalOutlet);
             }
             var catchments = new List<Curve>();
             if (generateCatchments)
@@ -248,7 +248,7 @@ namespace CastorPlugin
             DA.SetDataList(0, streamSegments);
             DA.SetDataList(1, streamOrders);
             DA.SetDataList(2, catchments);
-            DA.SetDataList(3, temp_OutputVertexFinalOutlet);
+            DA.SetDataList(3, outputVertexFinalOutlet);
             DA.SetDataList(4, accumulations);
         }
         /// <summary>
@@ -879,24 +879,24 @@ namespace CastorPlugin
                 {
                     var min = priority.Min;
                     priority.Remove(min);
-                    int pt2 = min.vert;
-                    if (visited.Contains(pt2))
+                    int currentVertex = min.vert;
+                    if (visited.Contains(currentVertex))
                         continue;
-                    visited.Add(pt2);
-                    if (depressionSet.Contains(pt2))
+                    visited.Add(currentVertex);
+                    if (depressionSet.Contains(currentVertex))
                     {
                         // Descends from the entry vertex to the trough it spills into. If the
                         // descent stalls before a trough, the last vertex reached is treated as
                         // the trough.
-                        var path2 = TraceSteepestDescent(pt2, troughSet, mesh, cols);
-                        int newOutlet = path2[path2.Count - 1];
-                        double spill2Z = mesh.Vertices[pt2].Z;
+                        var descentPath = TraceSteepestDescent(currentVertex, troughSet, mesh, cols);
+                        int newOutlet = descentPath[descentPath.Count - 1];
+                        double spillZ = mesh.Vertices[currentVertex].Z;
                         double newOutletZ = mesh.Vertices[newOutlet].Z;
                         // Spill height is the entry elevation minus the trough elevation. For
                         // example, with an entry at 12.0, a trough at 9.5 and a limit of 2.0, the
                         // drop of 2.5 exceeds the limit, so the trough is rejected. Its whole
                         // basin is removed from the targets so it is not tried again.
-                        if (spill2Z - newOutletZ > maxSpillHeight)
+                        if (spillZ - newOutletZ > maxSpillHeight)
                         {
                             if (vertexInitialOutletDict.TryGetValue(newOutlet, out var removeSet2))
                             {
@@ -910,16 +910,16 @@ namespace CastorPlugin
                         }
                         // Reverses the descent so that each vertex on it flows back toward the
                         // entry vertex, that is, uphill out of the trough.
-                        for (int i = path2.Count - 1; i > 0; i--)
-                            vertexFlowVertexLCP[path2[i]] = path2[i - 1];
+                        for (int i = descentPath.Count - 1; i > 0; i--)
+                            vertexFlowVertexLCP[descentPath[i]] = descentPath[i - 1];
 
                         // Links the entry vertex to the flood vertex it was first reached from.
                         // This joins the reversed path onto the route back to the outlet.
-                        if (visitedFrom.TryGetValue(pt2, out var predecessor))
-                            vertexFlowVertexLCP[pt2] = predecessor;
+                        if (visitedFrom.TryGetValue(currentVertex, out var predecessor))
+                            vertexFlowVertexLCP[currentVertex] = predecessor;
                         // The reversed path is pushed into the flood so that flooding continues
                         // outward from the newly connected basin.
-                        foreach (int vtx in path2)
+                        foreach (int vtx in descentPath)
                         {
                             if (!visited.Contains(vtx))
                                 priority.Add((mesh.Vertices[vtx].Z, vtx));
@@ -933,7 +933,7 @@ namespace CastorPlugin
                         }
                         depressionSet.Remove(newOutlet);
                     }
-                    var neighbors = Get8ConnectedNeighbors(mesh, pt2, cols);
+                    var neighbors = Get8ConnectedNeighbors(mesh, currentVertex, cols);
                     foreach (var nbr in neighbors)
                     {
                         if (!visited.Contains(nbr))
@@ -942,7 +942,7 @@ namespace CastorPlugin
                             // Only the first discoverer is recorded. This is the lower-cost
                             // predecessor, because vertices are expanded in height order.
                             if (!visitedFrom.ContainsKey(nbr))
-                                visitedFrom[nbr] = pt2;
+                                visitedFrom[nbr] = currentVertex;
                         }
                     }
                 }
@@ -1140,10 +1140,10 @@ namespace CastorPlugin
                 return existingDownstreamVertex;
             }
 
-            int currentX = vertexIndex % rows;
-            int currentY = vertexIndex / rows;
-            int[] xOffset = { -1, -1, -1, 0, 0, 1, 1, 1 };
-            int[] yOffset = { -1, 0, 1, -1, 1, -1, 0, 1 };
+            int currentRow = vertexIndex % rows;
+            int currentCol = vertexIndex / rows;
+            int[] rowOffset = { -1, -1, -1, 0, 0, 1, 1, 1 };
+            int[] colOffset = { -1, 0, 1, -1, 1, -1, 0, 1 };
 
             int downstreamVertex = -1;
             double currentZ = mesh.Vertices[vertexIndex].Z;
@@ -1151,20 +1151,20 @@ namespace CastorPlugin
 
             for (int i = 0; i < 8; i++)
             {
-                int neighborX = currentX + xOffset[i];
-                int neighborY = currentY + yOffset[i];
+                int neighborRow = currentRow + rowOffset[i];
+                int neighborCol = currentCol + colOffset[i];
 
-                if (neighborX >= 0 && neighborY >= 0 && neighborX < rows && neighborY < cols)
+                if (neighborRow >= 0 && neighborCol >= 0 && neighborRow < rows && neighborCol < cols)
                 {
-                    int neighborVertexIndex = neighborY * rows + neighborX;
+                    int neighborVertexIndex = neighborCol * rows + neighborRow;
                     if (neighborVertexIndex < mesh.Vertices.Count)
                     {
                         double neighborZ = mesh.Vertices[neighborVertexIndex].Z;
                         // Distances are in grid steps, not world units. Diagonals get sqrt(2), so
                         // a drop of 1.4 diagonally (slope about 0.99) loses to a drop of 1.0
                         // orthogonally (slope 1.0).
-                        double deltaX = Math.Abs(neighborY - currentY);
-                        double deltaY = Math.Abs(neighborX - currentX);
+                        double deltaX = Math.Abs(neighborCol - currentCol);
+                        double deltaY = Math.Abs(neighborRow - currentRow);
 
                         double zDifference = neighborZ - currentZ;
                         double distance = Math.Sqrt(Math.Pow(deltaX, 2) + Math.Pow(deltaY, 2));
@@ -1304,25 +1304,25 @@ namespace CastorPlugin
         /// one ordering changes without the other, flow directions and neighbour walks stop
         /// matching. Returns -1 for positions outside the grid.
         /// </summary>
-        private static int GetNeighborIndex(Mesh mesh, int currentPoint, int cols, int direction)
+        private static int GetNeighborIndex(Mesh mesh, int vertexIndex, int cols, int direction)
         {
-            int[] xOffset = { -1, -1, -1, 0, 0, 1, 1, 1 };
-            int[] yOffset = { -1, 0, 1, -1, 1, -1, 0, 1 };
+            int[] rowOffset = { -1, -1, -1, 0, 0, 1, 1, 1 };
+            int[] colOffset = { -1, 0, 1, -1, 1, -1, 0, 1 };
 
             int meshRows = mesh.Vertices.Count / cols;
 
-            int currentX = currentPoint % meshRows;
-            int currentY = currentPoint / meshRows;
+            int currentRow = vertexIndex % meshRows;
+            int currentCol = vertexIndex / meshRows;
 
-            int neighborX = currentX + xOffset[direction];
-            int neighborY = currentY + yOffset[direction];
+            int neighborRow = currentRow + rowOffset[direction];
+            int neighborCol = currentCol + colOffset[direction];
 
-            if (neighborX < 0 || neighborY < 0 || neighborX >= meshRows || neighborY >= cols)
+            if (neighborRow < 0 || neighborCol < 0 || neighborRow >= meshRows || neighborCol >= cols)
             {
                 return -1; // Neighbor out of bounds
             }
 
-            return neighborY * meshRows + neighborX; // Convert back to index
+            return neighborCol * meshRows + neighborRow; // Convert back to index
         }
         public override void DrawViewportWires(IGH_PreviewArgs args)
         {

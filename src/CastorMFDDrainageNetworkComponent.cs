@@ -125,7 +125,7 @@ namespace CastorPlugin
             var neighborOffsets = new (int dRow, int dCol)[] { (-1, -1), (-1, 0), (-1, 1), (0, -1), (0, 1), (1, -1), (1, 0), (1, 1) };
 
             // Collect downstream vertices with valid slope values
-            var downstreamVertices = new List<(int vertexIndex, double weightProportionalVal)>();
+            var downstreamVertices = new List<(int vertexIndex, double slope)>();
 
             foreach (var (dRow, dCol) in neighborOffsets)
             {
@@ -160,8 +160,8 @@ namespace CastorPlugin
 
             // Return the N steepest downstream vertices
             return downstreamVertices
-                .OrderByDescending(n => n.weightProportionalVal) // Sort by slope (steepest first)
-                .Take(Convert.ToInt32(flowDir)) // Select only N vertices
+                .OrderByDescending(n => n.slope) // Sort by slope (steepest first)
+                .Take(flowDir) // Select only N vertices
                 .ToList();
         }
 

@@ -114,10 +114,10 @@ namespace CastorPlugin
                 var geoCenter = geoFrame.CenterPoint();
                 // Example: a frame centred at (500000, 4200000, 0) gives a mesh translation of
                 // (-500000, -4200000, 0).
-                var transform1 = new Point3d(0, 0, geoCenter.Z) - geoCenter;
+                var meshTranslation = new Point3d(0, 0, geoCenter.Z) - geoCenter;
                 transform = new Point3d(0, 0, 0) - geoCenter;
 
-                mesh.Transform(Transform.Translation(transform1));
+                mesh.Transform(Transform.Translation(meshTranslation));
                 geoFrame.Transform(Transform.Translation(transform));
             }
 
@@ -135,13 +135,13 @@ namespace CastorPlugin
         {
             Mesh mesh = new Mesh();
 
-            GeoTiff geoTiff1 = new GeoTiff(filePath);
-            double lat1 = geoTiff1.metadata.DataStartLat;
-            double lon1 = geoTiff1.metadata.DataStartLon;
-            double lat2 = geoTiff1.metadata.DataEndLat;
-            double lon2 = geoTiff1.metadata.DataEndLon;
-            int width = geoTiff1.metadata.Width;
-            int height = geoTiff1.metadata.Height;
+            GeoTiff geoTiff = new GeoTiff(filePath);
+            double lat1 = geoTiff.metadata.DataStartLat;
+            double lon1 = geoTiff.metadata.DataStartLon;
+            double lat2 = geoTiff.metadata.DataEndLat;
+            double lon2 = geoTiff.metadata.DataEndLon;
+            int width = geoTiff.metadata.Width;
+            int height = geoTiff.metadata.Height;
 
             // Spacing is derived from the corner coordinates rather than a pixel-size tag.
             // Example: an extent of 1000 units across 101 pixels gives a spacing of 10. A raster
@@ -176,17 +176,17 @@ namespace CastorPlugin
                     elevations[i] = (float)fillValue;
                 }
             }
-            var resetlist = ResampleBilinear(elevations, width, height, targetWidth, targetHeight).ToList();
+            var resampledElevations = ResampleBilinear(elevations, width, height, targetWidth, targetHeight).ToList();
             var geoList = new List<Point3d>();
             // The frame is pushed out by half a pixel on every side because the corner coordinates
             // are taken as pixel centres.
-            double x1 = xSpacing / 2;
-            double y1 = ySpacing / 2;
+            double halfXSpacing = xSpacing / 2;
+            double halfYSpacing = ySpacing / 2;
 
-            geoList.Add(new Point3d(lon1 - x1, lat1 - y1, 0));
-            geoList.Add(new Point3d(lon1 - x1, lat2 + y1, 0));
-            geoList.Add(new Point3d(lon2 + x1, lat2 + y1, 0));
-            geoList.Add(new Point3d(lon2 + x1, lat1 - y1, 0));
+            geoList.Add(new Point3d(lon1 - halfXSpacing, lat1 - halfYSpacing, 0));
+            geoList.Add(new Point3d(lon1 - halfXSpacing, lat2 + halfYSpacing, 0));
+            geoList.Add(new Point3d(lon2 + halfXSpacing, lat2 + halfYSpacing, 0));
+            geoList.Add(new Point3d(lon2 + halfXSpacing, lat1 - halfYSpacing, 0));
             geoList.Add(geoList[0]);
 
             geoFrame = new Polyline(geoList);
@@ -208,7 +208,7 @@ namespace CastorPlugin
                 {
                     double xValue = lon1 + (x * targetXSpacing);
                     double yValue = lat2 - (y * targetYSpacing);
-                    double zValue = resetlist[x + y * targetWidth];
+                    double zValue = resampledElevations[x + y * targetWidth];
 
                     pointList.Add(new Point3d(xValue, yValue, zValue));
                 }

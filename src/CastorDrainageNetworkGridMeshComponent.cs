@@ -45,13 +45,13 @@ namespace CastorPlugin
         {
             // Variable input
             Mesh mesh = new Mesh();
-            double m_Min = 0;
-            double m_MinCatchment = 0;
+            double minAccumulation = 0;
+            double minCatchment = 0;
 
             // Get input data
             if (!DA.GetData(0, ref mesh)) { return; }
-            if (!DA.GetData(1, ref m_Min)) { return; }
-            if (!DA.GetData(2, ref m_MinCatchment)) { return; }
+            if (!DA.GetData(1, ref minAccumulation)) { return; }
+            if (!DA.GetData(2, ref minCatchment)) { return; }
 
             // Parse mesh for number of columns
             int columns = CalculateColumnsFromPerimeter(mesh, 0.1);
@@ -68,10 +68,10 @@ namespace CastorPlugin
             (int[] accumulator, int[] outletIndices) = CalculateFlowAccumulation(mesh, columns, rows);
 
             // Find Subcatchments
-            int[] subcatchmentOutlets = CalculateCatchment(mesh, columns, rows, accumulator, m_MinCatchment);
+            int[] subcatchmentOutlets = CalculateCatchment(mesh, columns, rows, accumulator, minCatchment);
 
             // Calculate Drainage Network
-            List<Line> drainage = GenerateDrainageNetwork(mesh, columns, rows, m_Min, accumulator);
+            List<Line> drainage = GenerateDrainageNetwork(mesh, columns, rows, minAccumulation, accumulator);
 
             // Set output data
             DA.SetDataList(0, drainage);
@@ -133,7 +133,7 @@ namespace CastorPlugin
             // Starting at zero means only strictly lower neighbours qualify, so a pit or flat
             // vertex returns -1 and acts as an outlet.
             double steepestSlope = 0;
-            double minZHeight = mesh.Vertices[vertexIndex].Z;
+            double vertexHeight = mesh.Vertices[vertexIndex].Z;
 
             // Iterate over the 8 neighboring vertices
             for (int i = 0; i < 8; i++)
@@ -158,7 +158,7 @@ namespace CastorPlugin
                         double dy = Math.Abs(neighborRow - row);  // Vertical distance
 
                         // Calculate Pythagorean distance and slope
-                        double dH = neighborHeight - minZHeight;
+                        double dH = neighborHeight - vertexHeight;
                         // Diagonal steps are measured in grid units (length √2), not world units,
                         // so the slope assumes square cells.
                         double dL = Math.Sqrt(dx * dx + dy * dy);
@@ -365,16 +365,16 @@ namespace CastorPlugin
             while (queueToProcess.Count > 0)
             {
                 // Dequeue vertex
-                int tempVertex = queueToProcess.Dequeue();
+                int currentVertex = queueToProcess.Dequeue();
 
                 // Find upstream vertices
                 for (int i = 0; i < 8; i++)
                 {
                     // Find neighbour index
-                    int neighbourIndex = GetNeighborIndex(mesh, tempVertex, cols, i);
+                    int neighbourIndex = GetNeighborIndex(mesh, currentVertex, cols, i);
 
                     // Surrounding point is is matrix
-                    if (neighbourIndex != -1 && GetDownstreamVertex(mesh, neighbourIndex, cols, rows) == tempVertex)
+                    if (neighbourIndex != -1 && GetDownstreamVertex(mesh, neighbourIndex, cols, rows) == currentVertex)
                     {
                         // Gab new upstream vertex
                         if (!upstreamVertices.Contains(neighbourIndex))

@@ -79,7 +79,7 @@ namespace CastorPlugin
                 // the optional flip, so the Direction toggle gives a predictable uphill or
                 // downhill orientation regardless of how the curve was drawn. Reverse changes the
                 // input curve in place.
-                List<Point3d> adjustedPoints = new List<Point3d>();
+                List<Point3d> drapedPoints = new List<Point3d>();
                 //reverse order of curve if starting point is lower than ending point
                 if (componentCurve.PointAtStart.Z < componentCurve.PointAtEnd.Z)
                 {
@@ -107,7 +107,7 @@ namespace CastorPlugin
                     {
                         heightOnMesh = inputMesh.ClosestPoint(linePoint).Z;
                     }
-                    adjustedPoints.Add(new Point3d(linePoint.X, linePoint.Y, heightOnMesh + elevCorrection));
+                    drapedPoints.Add(new Point3d(linePoint.X, linePoint.Y, heightOnMesh + elevCorrection));
                 }
                 // Slopes become height differences per sample step. Example: 100 units in 10 steps
                 // gives a 10-unit step, so a max of 0.1 allows a 1-unit rise.
@@ -116,9 +116,9 @@ namespace CastorPlugin
                 double minElevationChange = min * segmentLength;
                 List<double> adjustment = new List<double>();
                 List<double> originalElevation = new List<double>();
-                for (int i = 0; i < adjustedPoints.Count; i++)
+                for (int i = 0; i < drapedPoints.Count; i++)
                 {
-                    originalElevation.Add(adjustedPoints[i].Z);
+                    originalElevation.Add(drapedPoints[i].Z);
                     adjustment.Add(0);
                 }
                 adjustment = applyHeightAdjustments(originalElevation, adjustment, segmentLength, maxElevationChange, minElevationChange);
@@ -126,13 +126,13 @@ namespace CastorPlugin
                 {
                     adjustment = applyHeightThreshold(originalElevation, adjustment, threshold);
                 }
-                List<Point3d> gradedCurvePoints = new List<Point3d>();
-                for (int i = 0; i < adjustedPoints.Count; i++)
+                List<Point3d> adjustedCurvePoints = new List<Point3d>();
+                for (int i = 0; i < drapedPoints.Count; i++)
                 {
-                    gradedCurvePoints.Add(new Point3d(adjustedPoints[i].X, adjustedPoints[i].Y, adjustedPoints[i].Z + adjustment[i]));
+                    adjustedCurvePoints.Add(new Point3d(drapedPoints[i].X, drapedPoints[i].Y, drapedPoints[i].Z + adjustment[i]));
                 }
-                Curve adjustedCurve = Curve.CreateInterpolatedCurve(gradedCurvePoints, 1);
-                Curve gradedCurve = Curve.CreateInterpolatedCurve(adjustedPoints, 1);
+                Curve adjustedCurve = Curve.CreateInterpolatedCurve(adjustedCurvePoints, 1);
+                Curve gradedCurve = Curve.CreateInterpolatedCurve(drapedPoints, 1);
                 allNewgradedcurves.Add(gradedCurve);
                 allNewadjustedcurves.Add(adjustedCurve);
             }
@@ -175,17 +175,17 @@ namespace CastorPlugin
             }
             List<int> adjustmentAreaList = new List<int>();
             adjustmentAreaList.Add(0);
-            double compare = 0.001;
+            double tolerance = 0.001;
             //define areas of adjustment
             for (int i = 1; i < adjustment.Count - 1; i++)
             {
                 //elevation change is larger than slope threshold
-                if (elevationChangeList[i] >= maxElevationChange * (1 - compare))
+                if (elevationChangeList[i] >= maxElevationChange * (1 - tolerance))
                 {
                     adjustmentAreaList.Add(1);
                     continue;
                 }
-                else if (elevationChangeList[i] <= minElevationChange * (1 - compare))
+                else if (elevationChangeList[i] <= minElevationChange * (1 - tolerance))
                 {
                     adjustmentAreaList.Add(-1);
                     continue;
@@ -304,7 +304,7 @@ namespace CastorPlugin
             {
                 // Index of the first point of the longest run, from which the start pass walks
                 // back toward index 1.
-                int sPoint1 = maxPosition - maximumCounter + 1;
+                int longestRunStart = maxPosition - maximumCounter + 1;
                 //ensure rest of curve is parallel to mesh but constrained to slope
                 for (int i = maxPosition + 1; i < adjustment.Count; i++)
                 {
@@ -321,7 +321,7 @@ namespace CastorPlugin
                     }
                 }
                 //ensure start of curve is parallel to mesh but constrained to slope
-                for (int i = sPoint1; i > 0; i--)
+                for (int i = longestRunStart; i > 0; i--)
                 {
                     double change = originalElevation[i + 1] - originalElevation[i] + adjustment[i + 1] - adjustment[i];
                     if (change > maxElevationChange)

@@ -199,8 +199,8 @@ namespace CastorPlugin
                                     // DivideByCount on a Line's NURBS form gives parameters in
                                     // length units, while Line.PointAt takes a 0 to 1 fraction,
                                     // hence the division by the segment length.
-                                    Point3d linePoint1 = projectedCurveSegments[g].PointAt(param / segmentLength);
-                                    lineElev = new Point3d(linePoint1.X, linePoint1.Y, meshElevation - downwardSearchRange);
+                                    Point3d interiorPoint = projectedCurveSegments[g].PointAt(param / segmentLength);
+                                    lineElev = new Point3d(interiorPoint.X, interiorPoint.Y, meshElevation - downwardSearchRange);
                                     heightSnap = new Ray3d(lineElev, new Vector3d(0, 0, 1));
                                     heightOnMesh = Intersection.MeshRay(inputMesh, heightSnap) + meshElevation - downwardSearchRange;
                                     if (heightOnMesh < meshElevation - downwardSearchRange)
@@ -217,7 +217,7 @@ namespace CastorPlugin
                                         graded3DCurvePoints.Clear();
                                         continue;
                                     }
-                                    graded3DCurvePoints.Add(new Point3d(linePoint1.X, linePoint1.Y, heightOnMesh));
+                                    graded3DCurvePoints.Add(new Point3d(interiorPoint.X, interiorPoint.Y, heightOnMesh));
                                 }
                                 if (g == projectedCurveSegments.Count - 1)
                                 {
@@ -257,10 +257,10 @@ namespace CastorPlugin
                             graded3DCurvePoints.Add(graded3DCurvePoints[0]);
                         }
 
-                        Curve nc = Curve.CreateInterpolatedCurve(graded3DCurvePoints, 1);
-                        if (nc.IsValid)
+                        Curve newCurve = Curve.CreateInterpolatedCurve(graded3DCurvePoints, 1);
+                        if (newCurve.IsValid)
                         {
-                            allNewcurves.Add(nc);
+                            allNewcurves.Add(newCurve);
                         }
                     }
                 }
@@ -295,7 +295,7 @@ namespace CastorPlugin
 
             for (int a = 0; a < curvePoints.Count; a++)
             {
-                List<double> adjustmentElends = new List<double>();
+                List<double> windowElevations = new List<double>();
                 double combinedElevationAvg;
                 // A window larger than the curve collapses to the mean of all points, so every
                 // point gets the same height.
@@ -303,9 +303,9 @@ namespace CastorPlugin
                 {
                     for (int b = 0; b < curvePoints.Count; b++)
                     {
-                        adjustmentElends.Add(curvePoints[b].Z);
+                        windowElevations.Add(curvePoints[b].Z);
                     }
-                    combinedElevationAvg = adjustmentElends.Average();
+                    combinedElevationAvg = windowElevations.Average();
                 }
                 else if (numPointsSmoothed > 0)
                 {
@@ -315,23 +315,23 @@ namespace CastorPlugin
                     {
                         if (a + c < curvePoints.Count)
                         {
-                            adjustmentElends.Add(curvePoints[a + c].Z);
+                            windowElevations.Add(curvePoints[a + c].Z);
                         }
                         else if (closedCurve == true)
                         {
-                            adjustmentElends.Add(curvePoints[a + c - (curvePoints.Count)].Z);
+                            windowElevations.Add(curvePoints[a + c - (curvePoints.Count)].Z);
                         }
                         if (a - c >= 0)
                         {
-                            adjustmentElends.Add(curvePoints[a - c].Z);
+                            windowElevations.Add(curvePoints[a - c].Z);
 
                         }
                         else if (closedCurve == true)
                         {
-                            adjustmentElends.Add(curvePoints[curvePoints.Count - c].Z);
+                            windowElevations.Add(curvePoints[curvePoints.Count - c].Z);
                         }
                     }
-                    combinedElevationAvg = adjustmentElends.Average();
+                    combinedElevationAvg = windowElevations.Average();
                 }
                 else
                 {
@@ -344,10 +344,10 @@ namespace CastorPlugin
                 if (numPointsSmoothed > 0 && clamp > 0 && closedCurve != true)
                 {
                     // Distance in points to the nearer end, e.g. index 1 of 10 points gives 1.
-                    double midWindowpoint = System.Math.Min(a, curvePoints.Count - 1 - a);
-                    if (midWindowpoint <= numPointsSmoothed)
+                    double pointsFromEnd = System.Math.Min(a, curvePoints.Count - 1 - a);
+                    if (pointsFromEnd <= numPointsSmoothed)
                     {
-                        double rampValue = ((double)numPointsSmoothed - (double)midWindowpoint) / (double)numPointsSmoothed;
+                        double rampValue = ((double)numPointsSmoothed - pointsFromEnd) / (double)numPointsSmoothed;
                         double blendedValue = rampValue * curvePoints[a].Z + (1 - rampValue) * combinedElevationAvg;
                         if(clamp == 2)
                         {

@@ -266,15 +266,15 @@ namespace CastorPlugin
                         if (chebyshev > maxDistance) continue;
 
                         // Use Euclid Equation to calculate distance
-                        var withinRange = Math.Sqrt((deltaX * deltaX) + (deltaY * deltaY));
+                        var distance = Math.Sqrt((deltaX * deltaX) + (deltaY * deltaY));
 
                         // Faces at or beyond maxDistance are neither kept nor expanded, which
                         // bounds the search outward.
-                        if (withinRange < maxDistance)
+                        if (distance < maxDistance)
                         {
                             // Faces inside minDistance are still expanded so the search can pass
                             // through them to reach the outer ring.
-                            if (withinRange > minDistance)
+                            if (distance > minDistance)
                                 neighboringPoints.Add(currentPoint);
 
                             // Only faces within range seed the next ring.

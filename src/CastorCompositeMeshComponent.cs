@@ -128,8 +128,8 @@ namespace CastorPlugin
                 projectedPoints.Add(new Point3d(inBounds[i].X, inBounds[i].Y, 0));
                 // Looks up the nearest curve point to recover which curve an in-bounds point
                 // belongs to, since inBounds lost the original indexes.
-                int closedIndex = Point3dList.ClosestIndexInList(curvePoints, inBounds[i]);
-                projectedPointsIndexes.Add(curvePointsIndexes[closedIndex]);
+                int closestIndex = Point3dList.ClosestIndexInList(curvePoints, inBounds[i]);
+                projectedPointsIndexes.Add(curvePointsIndexes[closestIndex]);
             }
 
             // With no curve point over the mesh there is nothing to combine with it.
@@ -261,7 +261,7 @@ namespace CastorPlugin
 
 
             // Add deleted areas
-            List<List<Point3d>> count = new List<List<Point3d>>();
+            List<List<Point3d>> edges = new List<List<Point3d>>();
             List<Point3d> cutPoints = new List<Point3d>();
             foreach (Point3d point in ignorePoints)
             {
@@ -274,7 +274,7 @@ namespace CastorPlugin
             
             // Triangulates the plan positions of the border vertices together with the curve
             // points, with no edge constraints.
-            Mesh tinMesh = Mesh.CreateFromTessellation(cutPoints, count, Plane.WorldXY, false);
+            Mesh tinMesh = Mesh.CreateFromTessellation(cutPoints, edges, Plane.WorldXY, false);
             Mesh newTin = new Mesh();
             foreach (var point in cutPoints)
             {
@@ -282,12 +282,12 @@ namespace CastorPlugin
             }
             for (int i = 0; i < tinMesh.Faces.Count; i++)
             {
-                Point3d checkNone = tinMesh.Vertices[tinMesh.Faces[i].A];
-                Point3d checkOne = tinMesh.Vertices[tinMesh.Faces[i].B];
-                Point3d checkTwo = tinMesh.Vertices[tinMesh.Faces[i].C];
+                Point3d cornerA = tinMesh.Vertices[tinMesh.Faces[i].A];
+                Point3d cornerB = tinMesh.Vertices[tinMesh.Faces[i].B];
+                Point3d cornerC = tinMesh.Vertices[tinMesh.Faces[i].C];
                 // Keeps only triangles with at least one corner not on the pruned grid, so
                 // triangles lying entirely over remaining grid are left out.
-                if (!pruned.Contains(checkNone) || !pruned.Contains(checkOne) || !pruned.Contains(checkTwo))
+                if (!pruned.Contains(cornerA) || !pruned.Contains(cornerB) || !pruned.Contains(cornerC))
                 {
                     newTin.Faces.AddFace(tinMesh.Faces[i].A, tinMesh.Faces[i].B, tinMesh.Faces[i].C);
                 }
@@ -309,8 +309,8 @@ namespace CastorPlugin
                 double z = meshBounds.Max.Z;
                 Point3d newPoint = new Point3d(x, y, z + 100);
                 Ray3d ray = new Ray3d(newPoint, new Vector3d(0, 0, -1));
-                double compMesh = Intersection.MeshRay(newTin, ray);
-                if (compMesh >= 0)
+                double rayParameter = Intersection.MeshRay(newTin, ray);
+                if (rayParameter >= 0)
                 {
                     compositeMesh.Faces.RemoveAt(i);
                     i--;

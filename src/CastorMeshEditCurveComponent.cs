@@ -68,7 +68,7 @@ namespace CastorPlugin
             // This value is the tangent of the slope, i.e. the rise per unit of horizontal run; 30
             // degrees gives about 0.577. Angles of 90 or more are rejected because the tangent
             // blows up there.
-            double slopeRadians = Math.Tan(RhinoMath.ToRadians(slopeAngle));
+            double slopeTangent = Math.Tan(RhinoMath.ToRadians(slopeAngle));
             bool isClosed = false;
             List<Point3d> newControlPoints = new List<Point3d>();
             MeshVertexList meshVertices = mesh.Vertices;
@@ -81,8 +81,8 @@ namespace CastorPlugin
             for (int i = 0; i < curvesList.Count; i++)
             {
                 int divisions = (int)Math.Ceiling(curvesList[i].GetLength() / curvePointspacing);
-                var temp = curvesList[i].DivideByCount(divisions, true);
-                foreach (var value in temp)
+                var divisionParameters = curvesList[i].DivideByCount(divisions, true);
+                foreach (var value in divisionParameters)
                 {
                     curvePoints.Add(curvesList[i].PointAt(value));
                 }
@@ -111,19 +111,19 @@ namespace CastorPlugin
 
                 foreach (var curve in curvesList)
                 {
-                    Curve.ProjectToPlane(curve, Plane.WorldXY).ClosestPoint(newMeshVertex, out double extraParamx);
-                    Point3d curveClosestPoint = curve.PointAt(extraParamx);
+                    Curve.ProjectToPlane(curve, Plane.WorldXY).ClosestPoint(newMeshVertex, out double closestParameter);
+                    Point3d curveClosestPoint = curve.PointAt(closestParameter);
 
                     Point3d newCurveClosestPoint = new Point3d(curveClosestPoint.X, curveClosestPoint.Y, 0);
-                    double distance2 = newMeshVertex.DistanceTo(newCurveClosestPoint) - (curveWidth / 2);
-                    if (distance2 < 0) distance2 = 0;
-                    if (distance2 < distance)
+                    double candidateDistance = newMeshVertex.DistanceTo(newCurveClosestPoint) - (curveWidth / 2);
+                    if (candidateDistance < 0) candidateDistance = 0;
+                    if (candidateDistance < distance)
                     {
                         targetPoint = curveClosestPoint;
                         // isClosed is set only when a curve wins the comparison, so the value from
                         // an earlier vertex can carry over if no curve beats the initial 1000000.
                         isClosed = Curve.ProjectToPlane(curve, Plane.WorldXY).IsClosed;
-                        distance = distance2;
+                        distance = candidateDistance;
                         closestCurve = curve;
                     }
                 }
@@ -149,7 +149,7 @@ namespace CastorPlugin
                     {
                         // Example: 20 units out at 30 degrees allows a 11.5 drop; a vertex 30
                         // below the curve is raised to 11.5 below it.
-                        double newElevationChange = distance * slopeRadians;
+                        double newElevationChange = distance * slopeTangent;
                         double elevationChange = Math.Abs(meshVertex.Z - targetPoint.Z);
 
                         if (targetPoint.Z > meshVertex.Z)

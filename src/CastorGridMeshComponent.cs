@@ -71,10 +71,10 @@ namespace CastorPlugin {
             BoundingBox bb = inputMesh.GetBoundingBox(true);
             // With a context mesh the grid spans the combined extent of both meshes.
             if (hasContextMesh) {
-                Mesh fullness = new Mesh();
-                fullness.Append(contextMesh);
-                fullness.Append(inputMesh);
-                bb = fullness.GetBoundingBox(true);
+                Mesh combinedMesh = new Mesh();
+                combinedMesh.Append(contextMesh);
+                combinedMesh.Append(inputMesh);
+                bb = combinedMesh.GetBoundingBox(true);
             }
 
             //Creates square grid of points projected to mesh bounding box.

@@ -72,13 +72,13 @@ namespace CastorPlugin {
                 double endY = curve.PointAtEnd.Y;
                 // Plan (XY) distance only, matching FindClosestPoint, so a point far above or
                 // below the curve still counts as in reach.
-                double d1 = Math.Sqrt((startX - splitCurveStart.X) * (startX - splitCurveStart.X)
+                double startSnapDistance = Math.Sqrt((startX - splitCurveStart.X) * (startX - splitCurveStart.X)
                     + (startY - splitCurveStart.Y) * (startY - splitCurveStart.Y));
-                double d2 = Math.Sqrt((endX - splitCurveEnd.X) * (endX - splitCurveEnd.X)
+                double endSnapDistance = Math.Sqrt((endX - splitCurveEnd.X) * (endX - splitCurveEnd.X)
                     + (endY - splitCurveEnd.Y) * (endY - splitCurveEnd.Y));
 
                 //Sort out curves without GCP.
-                if (d1 > snapRadius || d2 > snapRadius) {
+                if (startSnapDistance > snapRadius || endSnapDistance > snapRadius) {
                     missingCurves.Add(curve);
                     continue;
                 }
@@ -92,7 +92,7 @@ namespace CastorPlugin {
                 double spacing = resolution / curve.GetLength();
                 // Elevation rise from start GCP to end GCP, spread linearly over normalized
                 // length.
-                double h2 = splitCurveEnd.Z - splitCurveStart.Z;
+                double elevationRise = splitCurveEnd.Z - splitCurveStart.Z;
 
                 //Draw Control Points.
                 gradedCurveControlPts.Add(splitCurveStart);
@@ -102,7 +102,7 @@ namespace CastorPlugin {
                     Point3d curvePoint = curve.PointAtNormalizedLength(p);
                     // Z follows arc-length fraction: with start Z 10, end Z 14 and p 0.25, Z is
                     // 11.
-                    curvePoint.Z = splitCurveStart.Z + h2*p;
+                    curvePoint.Z = splitCurveStart.Z + elevationRise*p;
                     gradedCurveControlPts.Add(curvePoint);
                 }
                 gradedCurveControlPts.Add(splitCurveEnd);

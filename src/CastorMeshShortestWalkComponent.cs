@@ -94,9 +94,9 @@ namespace CastorPlugin
             openSet.Add((fScore[startIndex], startIndex));
 
             // Row and column deltas for the eight neighbours, read in pairs: index i gives
-            // (neighbors[i], neighborOffsets[i]).
-            var neighbors = new int[] { -1, -1, -1, 0, 0, 1, 1, 1 };
-            var neighborOffsets = new int[] { -1, 0, 1, -1, 1, -1, 0, 1 };
+            // (rowOffsets[i], colOffsets[i]).
+            var rowOffsets = new int[] { -1, -1, -1, 0, 0, 1, 1, 1 };
+            var colOffsets = new int[] { -1, 0, 1, -1, 1, -1, 0, 1 };
 
             while (openSet.Count > 0)
             {
@@ -112,8 +112,8 @@ namespace CastorPlugin
 
                 for (int i = 0; i < 8; i++)
                 {
-                    int neighborRow = currentRow + neighbors[i];
-                    int neighborCol = currentCol + neighborOffsets[i];
+                    int neighborRow = currentRow + rowOffsets[i];
+                    int neighborCol = currentCol + colOffsets[i];
 
                     // The row count is the vertex count divided by cols using integer division, so
                     // any partial last row is never entered.
@@ -124,15 +124,15 @@ namespace CastorPlugin
 
                     // A step's run is the plan distance between its two vertices, in the mesh's
                     // units: on a 10-unit grid a straight step costs 10 and a diagonal about 14.14.
-                    double distDiff = mesh.Vertices[neighborIndex].X - mesh.Vertices[currentIndex].X;
-                    double rowDiff = mesh.Vertices[neighborIndex].Y - mesh.Vertices[currentIndex].Y;
+                    double deltaX = mesh.Vertices[neighborIndex].X - mesh.Vertices[currentIndex].X;
+                    double deltaY = mesh.Vertices[neighborIndex].Y - mesh.Vertices[currentIndex].Y;
 
-                    double slope = Math.Abs(mesh.Vertices[neighborIndex].Z - mesh.Vertices[currentIndex].Z);
-                    double dist = Math.Sqrt(distDiff * distDiff + rowDiff * rowDiff);
+                    double rise = Math.Abs(mesh.Vertices[neighborIndex].Z - mesh.Vertices[currentIndex].Z);
+                    double dist = Math.Sqrt(deltaX * deltaX + deltaY * deltaY);
 
                     // The grade in percent, 100 x rise / run, is compared with maxSlope. A rise of
                     // 1 on a 10-unit straight step gives 10.
-                    if ((100 * slope / dist) > maxSlope)
+                    if ((100 * rise / dist) > maxSlope)
                         continue;
 
                     double tentativeGScore = gScore[currentIndex] + dist;

@@ -108,7 +108,7 @@ namespace CastorPlugin
             }
 
             // Remove duplicate vertices within tolerance
-            List<Point3d> vertices2 = new List<Point3d>();
+            List<Point3d> roundedVertices = new List<Point3d>();
             // Only X and Y are rounded, to at most the 15 decimals Math.Round takes; of points at
             // the same rounded XY, the first one's Z is kept.
             var decimals = Math.Min(15, (int)Math.Round(m_Precision));
@@ -116,14 +116,13 @@ namespace CastorPlugin
             {
                 var x = Math.Round(vertices[i].X, decimals);
                 var y = Math.Round(vertices[i].Y, decimals);
-                var v = new Point3d(x, y, vertices[i].Z);
-                vertices2.Add(v);
+                roundedVertices.Add(new Point3d(x, y, vertices[i].Z));
             }
 
             // Remove duplicate control points
             List<List<Point3d>> boundaryEdges = new List<List<Point3d>>();
 
-            List<Point3d> uniqueXY = vertices2.GroupBy(v => (v.X, v.Y)).Select(g => g.First()).ToList();
+            List<Point3d> uniqueXY = roundedVertices.GroupBy(v => (v.X, v.Y)).Select(g => g.First()).ToList();
             List<Point3d> uniqueXYz0 = new List<Point3d>();
             // Boundary vertices take Z from the nearest curve point measured in plan. The
             // flattened copy exists so this lookup ignores height differences.
@@ -139,16 +138,16 @@ namespace CastorPlugin
             {
                 List<Point3d> boundaryPolyVertices = boundaryPoly[i].ToList();
                 { 
-                    List<Point3d> tempEdge = new List<Point3d>();
+                    List<Point3d> boundaryEdge = new List<Point3d>();
                     for (int j = 0; j < boundaryPolyVertices.Count; j++)
                     {
                         // ClosestIndexInList returns an index into the flattened list, which
                         // shares its order with uniqueXY, so the index picks the original point
                         // with its Z.
                         var closest = uniqueXY[Point3dList.ClosestIndexInList(uniqueXYz0, boundaryPolyVertices[j])];
-                        tempEdge.Add(new Point3d(boundaryPolyVertices[j].X, boundaryPolyVertices[j].Y, closest.Z));
+                        boundaryEdge.Add(new Point3d(boundaryPolyVertices[j].X, boundaryPolyVertices[j].Y, closest.Z));
                     }
-                    boundaryEdges.Add(tempEdge);
+                    boundaryEdges.Add(boundaryEdge);
                 }
             }
 

@@ -105,15 +105,15 @@ namespace CastorPlugin
 
             // This is the value at the lower percentile and serves as the offset. If the two
             // percentile values are equal, range is zero and the division yields NaN or infinity.
-            double maxTwi = sortedTwi[p0];
-            double range = sortedTwi[p1] - maxTwi;
+            double lowerTwi = sortedTwi[p0];
+            double range = sortedTwi[p1] - lowerTwi;
 
             // Calculate Normalized TWI
             for (int i = 0; i < rawTwi.Count; i++)
             {
                 // Values below the lower percentile clamp to 0 and values above the upper
                 // percentile clamp to 1.
-                double adjustedTwi = (rawTwi[i] - maxTwi) / range;
+                double adjustedTwi = (rawTwi[i] - lowerTwi) / range;
                 if (adjustedTwi < 0)
                     adjustedTwi = 0;
                 if (adjustedTwi > 1)
@@ -149,12 +149,12 @@ namespace CastorPlugin
             {
                 for (int i = 0; i < searchMesh.Faces.Count; i++)
                 {
-                    double val1 = vertexScores[searchMesh.Faces[i].A];
-                    double val2 = vertexScores[searchMesh.Faces[i].B];
-                    double val3 = vertexScores[searchMesh.Faces[i].C];
-                    double val4 = vertexScores[searchMesh.Faces[i].D];
-                    double val = Math.Max(Math.Max(val1, val2), Math.Max(val3, val4));
-                    faceScores.Add(val);
+                    double scoreA = vertexScores[searchMesh.Faces[i].A];
+                    double scoreB = vertexScores[searchMesh.Faces[i].B];
+                    double scoreC = vertexScores[searchMesh.Faces[i].C];
+                    double scoreD = vertexScores[searchMesh.Faces[i].D];
+                    double maxScore = Math.Max(Math.Max(scoreA, scoreB), Math.Max(scoreC, scoreD));
+                    faceScores.Add(maxScore);
                 }
             }
             return faceScores;

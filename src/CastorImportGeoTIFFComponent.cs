@@ -32,9 +32,8 @@ namespace CastorPlugin
             var fileTemp = "0";
             if (!DA.GetData(0, ref fileTemp)) { return; }
             var result = OpenGeoTIFF(fileTemp);
-            var meshV = result.Item2;
 
-            DA.SetData(0, meshV);
+            DA.SetData(0, result.Item2);
 
         }
 

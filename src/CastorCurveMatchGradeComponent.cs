@@ -40,14 +40,14 @@ namespace CastorPlugin
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            List<Curve> inputCrvs = new List<Curve>();
             List<Curve> matchCrvs = new List<Curve>();
+            List<Curve> inputCrvs = new List<Curve>();
             double hOffset = 0;
             double res = 0;
             double spcng = 0;
 
-            if (!DA.GetDataList(0, inputCrvs)) return;
-            if (!DA.GetDataList(1, matchCrvs)) return;
+            if (!DA.GetDataList(0, matchCrvs)) return;
+            if (!DA.GetDataList(1, inputCrvs)) return;
             if (!DA.GetData(2, ref hOffset)) return;
             if (!DA.GetData(3, ref res)) return;
             if (!DA.GetData(4, ref spcng)) return;
@@ -58,7 +58,7 @@ namespace CastorPlugin
             List<Point3d> matchPoints = new List<Point3d>();
             // Samples come from the first input list, and the curves rebuilt below come from the
             // second.
-            foreach (Curve matchCrv in inputCrvs)
+            foreach (Curve matchCrv in matchCrvs)
             {
                 matchCrv.DivideByLength(res, true, out Point3d[] controlPoints);
 
@@ -71,20 +71,20 @@ namespace CastorPlugin
             // horizontal spacing for points on the output curves.
             // find closest point on match curves and assign height to the associated control point.
             List<Curve> gradedCrvs = new List<Curve>();
-            foreach (Curve crv in matchCrvs)
+            foreach (Curve crv in inputCrvs)
             {
                 List<Point3d> contrPts = new List<Point3d>();
                 
                 // Normalised step along the curve; e.g. spacing 5 on a 100-long curve gives 0.05,
                 // about 21 samples.
                 double step = spcng / crv.GetLength();
-                double count = 0;
+                double normalizedLength = 0;
 
                 // The last step is cut short at 1, so the last sample lies on the curve end.
                 while (true)
                 {
-                    if (count > 1 - 1e-9) count = 1;
-                    Point3d pt = crv.PointAtNormalizedLength(count);
+                    if (normalizedLength > 1 - 1e-9) normalizedLength = 1;
+                    Point3d pt = crv.PointAtNormalizedLength(normalizedLength);
 
                     // Nearest sample is found by plan (XY) distance only; its Z becomes the new
                     // height before the offset is added.
@@ -93,8 +93,8 @@ namespace CastorPlugin
 
                     contrPts.Add(new Point3d(pt.X, pt.Y, zCoord + hOffset));
 
-                    if (count == 1) break;
-                    count += step;
+                    if (normalizedLength == 1) break;
+                    normalizedLength += step;
                 }
                 // The end sample of a closed curve is its first point, so it comes back closed.
                 if (crv.IsClosed) contrPts[contrPts.Count - 1] = contrPts[0];

@@ -78,16 +78,16 @@ namespace CastorPlugin
             for (int i = 0; i < mesh.Faces.Count; i++)
             {
                 MeshFace currentFace = mesh.Faces[i];
-                Point3d segmentA = new Point3d(mesh.Vertices[currentFace.A]);
-                Point3d segmentB = new Point3d(mesh.Vertices[currentFace.B]);
-                Point3d segmentC = new Point3d(mesh.Vertices[currentFace.C]);
-                Point3d segmentD = currentFace.IsQuad ? new Point3d(mesh.Vertices[currentFace.D]) : Point3d.Unset;
+                Point3d cornerA = new Point3d(mesh.Vertices[currentFace.A]);
+                Point3d cornerB = new Point3d(mesh.Vertices[currentFace.B]);
+                Point3d cornerC = new Point3d(mesh.Vertices[currentFace.C]);
+                Point3d cornerD = currentFace.IsQuad ? new Point3d(mesh.Vertices[currentFace.D]) : Point3d.Unset;
 
                 // For a quad, the cross product of the two diagonals gives the face normal without
                 // assuming the four points are planar.
                 Vector3d faceNormal = currentFace.IsQuad
-                    ? Vector3d.CrossProduct(segmentC - segmentA, segmentD - segmentB)
-                    : Vector3d.CrossProduct(segmentB - segmentA, segmentC - segmentA);
+                    ? Vector3d.CrossProduct(cornerC - cornerA, cornerD - cornerB)
+                    : Vector3d.CrossProduct(cornerB - cornerA, cornerC - cornerA);
                 faceNormal.Unitize();
 
                 // Angle between normal and global Z axis

@@ -326,7 +326,7 @@ namespace CastorPlugin
                 {
                     // Round the X-coordinate to the nearest tolerance multiple and add it to the HashSet
                     double roundedX = Math.Round(point.X / tolerance) * tolerance;
-                    // Rounding snaps nearby X values together; e.g. tolerance 0.5 maps 3.2 and 3.4
+                    // Rounding snaps nearby X values together; e.g. tolerance 0.5 maps 3.3 and 3.6
                     // both to 3.5.
                     uniqueXCoordinates.Add(roundedX);
                 }

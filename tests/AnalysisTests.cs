@@ -19,14 +19,7 @@ namespace CastorPlugin.Tests
 
         // A 3 x 3 vertex grid (z = x) with each quad split into (A,B,C) and (A,C,D): face 2k has its centre
         // at (c + 1/3, r + 2/3), face 2k + 1 at (c + 2/3, r + 1/3), for quad k = r + 2c.
-        private static Mesh Tin()
-        {
-            var grid = Host.Grid(3, 3, 1, (x, y) => x);
-            var tin = new Mesh();
-            tin.Vertices.AddVertices(grid.Vertices);
-            foreach (var f in grid.Faces) { tin.Faces.AddFace(f.A, f.B, f.C); tin.Faces.AddFace(f.A, f.C, f.D); }
-            return tin;
-        }
+        private static Mesh Tin() => Host.Triangulated(Host.Grid(3, 3, 1, (x, y) => x));
 
         // Eleven columns by two rows along X (cell 1), flat but for a ridge of height 5 at x = 5; face i is
         // centred at (i + 0.5, 0.5), faces 4 and 5 (on the ridge's sides) at height 2.5.

@@ -31,14 +31,7 @@ namespace CastorPlugin.Tests
         private static Mesh Trough() => Host.Grid(5, 3, 1, (x, y) => TroughHeights[(int)x, (int)y]);
 
         // 3 x 3 grid, each quad split along (c,r)-(c+1,r+1); z = 2|x-1| + y + 0.1x, all heights distinct.
-        private static Mesh Tin()
-        {
-            var grid = Host.Grid(3, 3, 1, (x, y) => 2 * System.Math.Abs(x - 1) + y + 0.1 * x);
-            var tin = new Mesh();
-            foreach (var v in grid.Vertices) tin.Vertices.Add(v);
-            foreach (var f in grid.Faces) { tin.Faces.AddFace(f.A, f.B, f.C); tin.Faces.AddFace(f.A, f.C, f.D); }
-            return tin;
-        }
+        private static Mesh Tin() => Host.Triangulated(Host.Grid(3, 3, 1, (x, y) => 2 * System.Math.Abs(x - 1) + y + 0.1 * x));
 
         [Fact]
         public void TinDrainageFollowsLowestNeighbourToOutlet()

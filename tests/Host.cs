@@ -59,5 +59,14 @@ namespace CastorPlugin.Tests
                     mesh.Faces.AddFace(r + c * rows, r + 1 + c * rows, r + 1 + (c + 1) * rows, r + (c + 1) * rows);
             return mesh;
         }
+
+        /// <summary>The same vertices with each quad of the grid split into (A,B,C) and (A,C,D).</summary>
+        public static Mesh Triangulated(Mesh grid)
+        {
+            var tin = new Mesh();
+            tin.Vertices.AddVertices(grid.Vertices);
+            foreach (var f in grid.Faces) { tin.Faces.AddFace(f.A, f.B, f.C); tin.Faces.AddFace(f.A, f.C, f.D); }
+            return tin;
+        }
     }
 }
